@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Seamless.Tests
+{
+    // A game folder in the temp directory and a log catcher, for tests that run without the host.
+    internal sealed class TestWorld : IDisposable
+    {
+        public readonly string Root;
+        public readonly List<string> Log = new List<string>();
+
+        public TestWorld()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "seamless-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(Path.Combine(Root, "GameData", "Seamless"));
+            KSPUtil.ApplicationRootPath = Root;
+            GameDatabase.Instance = null;
+            Application.logMessageReceived += OnLog;
+        }
+
+        private void OnLog(string m, string stack, LogType t) { Log.Add(m); }
+
+        public void Write(string relative, string text) { File.WriteAllText(Path.Combine(Root, relative), text); }
+
+        public static CelestialBody Body(string name, double radius, double mu, CelestialBody parent, double sma)
+        {
+            var b = new GameObject(name).AddComponent<CelestialBody>();
+            b.bodyName = name; b.displayName = name + "^N"; b.Radius = radius; b.gravParameter = mu;
+            b.GeeASL = mu / (radius * radius) / 9.81;
+            b.isStar = parent == null;
+            if (parent != null)
+            {
+                b.referenceBody = parent;
+                b.orbit = new Orbit(0, 0, sma, 0, 0, 0, 0, parent);
+                b.sphereOfInfluence = sma * Math.Pow(mu / parent.gravParameter, 0.4);
+                parent.orbitingBodies.Add(b);
+            }
+            return b;
+        }
+
+        public static Vessel Vessel(string name, Orbit orbit, Vessel.Situations situation)
+        {
+            var go = new GameObject(name);
+            var v = go.AddComponent<Vessel>();
+            v.vesselName = name; v.situation = situation;
+            v.orbitDriver = go.AddComponent<OrbitDriver>();
+            v.orbitDriver.orbit = orbit;
+            return v;
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            try { Directory.Delete(Root, true); } catch { }
+        }
+    }
+}
