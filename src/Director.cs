@@ -46,7 +46,7 @@ namespace Seamless
             instance = this;
             S = Settings.Load();
             GameEvents.onVesselWasModified.Add(OnVesselModified);
-            Log.Info("v" + Version.Label + " ready" + (S.enabled ? "" : " (disabled in settings.cfg)")
+            Log.Info("v" + AssemblyInfo.Version + " ready" + (S.enabled ? "" : " (disabled in settings.cfg)")
                 + (S.previewKey != KeyCode.None ? ", preview key " + S.previewKey : ""));
         }
 

@@ -42,6 +42,21 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
+        /// <summary>The engine stops: every object goes, time starts again at zero.</summary>
+        public static void Reset()
+        {
+            foreach (Object o in Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) Object.Destroy(o);
+            foreach (Object o in Object.Live.ToList()) Object.Destroy(o);
+            awake.Clear();
+            started.Clear();
+            routines.Clear();
+            Time.frameCount = 0;
+            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
+            Time.timeScale = 1f;
+            Input.EndFrame();
+            SceneManagement.SceneManager.Reset();
+        }
+
         private static List<MonoBehaviour> Running()
         {
             return awake.Where(mb => mb.isActiveAndEnabled).ToList();

@@ -36,3 +36,67 @@ public static class FlightGlobals
         return Quaternion.LookRotation(north.normalized, up);
     }
 }
+
+/// <summary>What the player's input may do; a lock switches bits off.</summary>
+[System.Flags]
+public enum ControlTypes : ulong
+{
+    None = 0,
+    PITCH = 1UL << 0, ROLL = 1UL << 1, YAW = 1UL << 2, THROTTLE = 1UL << 3,
+    STAGING = 1UL << 4, CAMERAMODES = 1UL << 5,
+    GROUP_ABORT = 1UL << 6, GROUP_GEARS = 1UL << 7, GROUP_LIGHTS = 1UL << 8, GROUP_BRAKES = 1UL << 9,
+    GROUP_STAGE = 1UL << 10, MAP = 1UL << 11, QUICKSAVE = 1UL << 12, QUICKLOAD = 1UL << 13,
+    PAUSE = 1UL << 14, TIMEWARP = 1UL << 15, EDITOR_UI = 1UL << 16, KSC_ALL = 1UL << 17,
+    ALL = 0x0FFFFFFFFFFFFFFFUL,
+    All = ALL
+}
+
+public static class InputLockManager
+{
+    private static readonly Dictionary<string, ControlTypes> locks = new Dictionary<string, ControlTypes>();
+
+    public static ulong lockMask { get { return locks.Values.Aggregate(0UL, (m, l) => m | (ulong)l); } }
+
+    public static ControlTypes SetControlLock(ControlTypes locked, string lockID) { locks[lockID] = locked; return locked; }
+    public static void RemoveControlLock(string lockID) { locks.Remove(lockID); }
+    public static ControlTypes GetControlLock(string lockID) { return locks.TryGetValue(lockID, out ControlTypes c) ? c : ControlTypes.None; }
+    public static bool IsLocked(ControlTypes c) { return (lockMask & (ulong)c) != 0; }
+}
+
+public static class TimeWarp
+{
+    public static float CurrentRate = 1f;
+}
+
+public class CameraManager : MonoBehaviour
+{
+    public enum CameraMode { Flight, Map, External, IVA, Internal }
+
+    public static CameraManager Instance;
+    public CameraMode currentCameraMode = CameraMode.Flight;
+
+    protected virtual void Awake() { Instance = this; }
+    protected virtual void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public void SetCameraFlight() { currentCameraMode = CameraMode.Flight; MapView.MapIsEnabled = false; }
+}
+
+/// <summary>How the next flight starts, and the flight's pause.</summary>
+public static class FlightDriver
+{
+    public enum StartupBehaviours { NEW_FROM_FILE, RESUME_SAVED_FILE, RESUME_SAVED_CACHE, NEW_FROM_CRAFT_NODE }
+
+    public static StartupBehaviours StartupBehaviour = StartupBehaviours.RESUME_SAVED_FILE;
+    public static int FocusVesselAfterLoad = -1;
+    public static string LaunchSiteName;
+    public static string newShipToLoadPath;
+    public static Game FlightStateCache;
+    public static bool Pause { get; private set; }
+
+    public static void SetPause(bool pause, bool displayMessage = true)
+    {
+        Pause = pause;
+        if (pause) InputLockManager.SetControlLock(ControlTypes.ALL, "gamePause");
+        else InputLockManager.RemoveControlLock("gamePause");
+    }
+}

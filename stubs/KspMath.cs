@@ -70,15 +70,12 @@ public struct Vector3d
 
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
-    // Mixed with Unity's float vector: without these, a Vector3 and a Vector3d in one sum would
-    // be ambiguous, since each converts implicitly to the other. The result keeps double precision.
-    public static Vector3d operator +(Vector3d a, UnityEngine.Vector3 b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
-    public static Vector3d operator +(UnityEngine.Vector3 a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
-    public static Vector3d operator -(Vector3d a, UnityEngine.Vector3 b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
+    // A Unity float vector minus a Vector3d, kept in doubles. Without it the plug-in's
+    // `transform.position - anchor` would be ambiguous, since each type converts implicitly to
+    // the other and both define a subtraction.
     public static Vector3d operator -(UnityEngine.Vector3 a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
     public static Vector3d operator -(Vector3d a) { return new Vector3d(-a.x, -a.y, -a.z); }
     public static Vector3d operator *(Vector3d a, double d) { return new Vector3d(a.x * d, a.y * d, a.z * d); }
-    public static Vector3d operator *(double d, Vector3d a) { return new Vector3d(a.x * d, a.y * d, a.z * d); }
     public static Vector3d operator /(Vector3d a, double d) { return new Vector3d(a.x / d, a.y / d, a.z / d); }
 
     public static implicit operator UnityEngine.Vector3(Vector3d v)
@@ -144,14 +141,10 @@ public struct QuaternionD
             v.z + q.w * tz + (q.x * ty - q.y * tx));
     }
 
+    /// <summary>To Unity's float quaternion (the plug-in casts with (Quaternion)).</summary>
     public static implicit operator UnityEngine.Quaternion(QuaternionD q)
     {
         return new UnityEngine.Quaternion((float)q.x, (float)q.y, (float)q.z, (float)q.w);
-    }
-
-    public static implicit operator QuaternionD(UnityEngine.Quaternion q)
-    {
-        return new QuaternionD(q.x, q.y, q.z, q.w);
     }
 
     public override string ToString()

@@ -379,11 +379,17 @@ public class Vessel : MonoBehaviour
         return vesselModules.OfType<T>().FirstOrDefault();
     }
 
+    private int loadedFrames;
+
+    // A loaded vessel comes off rails once its physics has settled for a few frames.
+    protected virtual void Update()
+    {
+        if (loaded && packed && ++loadedFrames > 10) packed = false;
+    }
+
     protected virtual void LateUpdate()
     {
-        if (mainBody == null) return;
-        transform.position = GetWorldPos3D();
-        if (loaded && !LandedOrSplashed) latitude = mainBody.GetLatitude(GetWorldPos3D());
+        if (mainBody != null) transform.position = GetWorldPos3D();
     }
 }
 

@@ -83,6 +83,14 @@ namespace UnityEngine.SceneManagement
             return p.Op;
         }
 
+        internal static void Reset()
+        {
+            BuildScene = null;
+            loaded.Clear();
+            reading.Clear();
+            pendingIndex = -1;
+        }
+
         // Called once at the start of each frame.
         internal static void FinishPendingLoad()
         {

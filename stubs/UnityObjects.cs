@@ -31,7 +31,7 @@ namespace UnityEngine
 
         public int GetInstanceID() { return id; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
-        public override bool Equals(object other) { return other is Object o ? this == o : other == null && destroyed; }
+        public override bool Equals(object other) { return ReferenceEquals(this, other) || other == null && destroyed; }
         public override int GetHashCode() { return id; }
 
         private static bool Dead(Object o) { return ReferenceEquals(o, null) || o.destroyed; }

@@ -24,7 +24,35 @@ namespace Seamless.Tests
 
         private void OnLog(string m, string stack, LogType t) { Log.Add(m); }
 
-        public void Write(string relative, string text) { File.WriteAllText(Path.Combine(Root, relative), text); }
+        public void Write(string relative, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Root, relative)));
+            File.WriteAllText(Path.Combine(Root, relative), text);
+        }
+
+        // A copy of the example's game folder, its save focused on one of its vessels, started
+        // by the example's host.
+        public static Seamless.Example.Host Game(int activeVessel, string settings = null)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "seamless-game-" + Guid.NewGuid().ToString("N"));
+            string from = Path.Combine(AppContext.BaseDirectory, "../../../../example/game");
+            foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(root, Path.GetRelativePath(from, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            string sfs = Path.Combine(root, "saves/default/persistent.sfs");
+            File.WriteAllText(sfs, File.ReadAllText(sfs).Replace("activeVessel = 0", "activeVessel = " + activeVessel));
+            if (settings != null)
+            {
+                Directory.CreateDirectory(Path.Combine(root, "GameData/Seamless"));
+                File.WriteAllText(Path.Combine(root, "GameData/Seamless/settings.cfg"), "SEAMLESS\n{\n" + settings + "\n}\n");
+            }
+            var host = new Seamless.Example.Host(root);
+            host.Start();
+            return host;
+        }
 
         public static CelestialBody Body(string name, double radius, double mu, CelestialBody parent, double sma)
         {

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Seamless.Example
+{
+    // The game's part, as far as this plug-in sees it: reads a game folder and its save, holds
+    // the solar system, loads the add-ons as the game does, builds each scene's objects when the
+    // scene loads, runs frames at a fixed step and plays the player's actions.
+    public sealed partial class Host : IDisposable
+    {
+        public readonly string GameDir;
+        public readonly List<string> Log = new List<string>();
+        public SolarSystem System { get; private set; }
+
+        private readonly List<Type> addons = new List<Type>();
+        private readonly List<Type> vesselModules = new List<Type>();
+        private readonly HashSet<Type> startedOnce = new HashSet<Type>();
+        private ConfigNode gameNode;
+        private readonly Dictionary<ProtoVessel, ConfigNode> vesselNodes = new Dictionary<ProtoVessel, ConfigNode>();
+
+        public Host(string gameDir)
+        {
+            GameDir = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        }
+
+        // Start-up: the game's folder, config database and persistent objects, the add-ons, the
+        // save that is resumed, and the main menu.
+        public void Start()
+        {
+            Application.logMessageReceived += OnLog;
+            KSPUtil.ApplicationRootPath = GameDir;
+            GameDatabase.Instance = new GameDatabase();
+            string gameData = Path.Combine(GameDir, "GameData");
+            if (Directory.Exists(gameData))
+                foreach (string cfg in Directory.GetFiles(gameData, "*.cfg", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                    GameDatabase.Instance.configs.Add(ConfigNode.Load(cfg));
+
+            HighLogic.LoadedScene = GameScenes.LOADING;
+            SceneManager.BuildScene = BuildScene;
+            var logic = new GameObject("HighLogic");
+            UnityEngine.Object.DontDestroyOnLoad(logic);
+            logic.AddComponent<HighLogic>();
+            logic.AddComponent<KSP.UI.UIMasterController>();
+            UISkinManager.TMPFont = GameFont();
+            System = new SolarSystem();
+
+            LoadAddons();
+            StartAddons(GameScenes.LOADING);
+            string save = Directory.Exists(Path.Combine(GameDir, "saves"))
+                ? Directory.GetDirectories(Path.Combine(GameDir, "saves")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).FirstOrDefault()
+                : null;
+            if (save != null) LoadSave(save);
+            SceneManager.LoadScene((int)GameScenes.MAINMENU);
+            Frame();
+        }
+
+        private void OnLog(string message, string stack, LogType type) { Log.Add(message); }
+
+        // The game loads every assembly in GameData, Harmony first, then starts the add-ons.
+        private void LoadAddons()
+        {
+            var assemblies = new[] { Assembly.Load("0Harmony"), Assembly.Load("Seamless") };
+            foreach (Type t in assemblies.SelectMany(a => a.GetTypes()))
+            {
+                if (t.GetCustomAttribute<KSPAddon>() != null) addons.Add(t);
+                if (typeof(VesselModule).IsAssignableFrom(t) && !t.IsAbstract) vesselModules.Add(t);
+            }
+        }
+
+        // Each add-on whose start-up scene this is gets a game object of its own; once-only ones
+        // are started the first time only.
+        private void StartAddons(GameScenes scene)
+        {
+            foreach (Type t in addons)
+            {
+                KSPAddon a = t.GetCustomAttribute<KSPAddon>();
+                bool now = a.startup == KSPAddon.Startup.EveryScene && scene != GameScenes.LOADING
+                    || (a.startup == KSPAddon.Startup.Instantly ? scene == GameScenes.LOADING : (int)a.startup == (int)scene);
+                if (!now || (a.once && startedOnce.Contains(t))) continue;
+                startedOnce.Add(t);
+                new GameObject(t.Name).AddComponent(t);
+            }
+        }
+
+        private static TMPro.TMP_FontAsset GameFont()
+        {
+            var font = ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>();
+            font.name = "Calibri SDF";
+            font.material = new Material("_MainTex", "_TextureWidth", "_TextureHeight", "_GradientScale", "_FaceDilate",
+                "_OutlineWidth", "_OutlineSoftness", "_WeightNormal", "_WeightBold", "_Sharpness", "_ScaleRatioA");
+            font.material.name = "Calibri SDF Material";
+            font.material.SetFloat("_GradientScale", 5f);
+            return font;
+        }
+
+        // One frame: the universal time runs on in the game's scenes, then the engine steps.
+        public void Frame()
+        {
+            GameScenes s = HighLogic.LoadedScene;
+            if (s == GameScenes.FLIGHT || s == GameScenes.SPACECENTER || s == GameScenes.TRACKSTATION)
+                Planetarium.UniversalTime += EngineLoop.FrameSeconds * Time.timeScale * TimeWarp.CurrentRate;
+            EngineLoop.Step();
+        }
+
+        public void Wait(double seconds)
+        {
+            for (int i = 0; i < (int)Math.Round(seconds / EngineLoop.FrameSeconds); i++) Frame();
+        }
+
+        // One step from the command line: the player's action, then a frame.
+        public void Run(string step)
+        {
+            int eq = step.IndexOf('=');
+            string verb = eq >= 0 ? step.Substring(0, eq) : step, arg = eq >= 0 ? step.Substring(eq + 1) : null;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "== {0} (in {1}, UT {2:F0})", step, HighLogic.LoadedScene, Planetarium.GetUniversalTime()));
+            switch (verb)
+            {
+                case "wait": Wait(double.Parse(arg, CultureInfo.InvariantCulture)); return;
+                case "key": Input.KeysDown.Add((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
+                case "scene": ChangeScene((GameScenes)Enum.Parse(typeof(GameScenes), arg, true)); break;
+                default: throw new ArgumentException("unknown step " + step);
+            }
+            Frame();
+        }
+
+        // A plain scene change as the game's buttons make it: the flight is saved when it is
+        // left, a flight is resumed at the save's active vessel.
+        public void ChangeScene(GameScenes scene)
+        {
+            if (HighLogic.LoadedScene == GameScenes.FLIGHT) SaveFlight();
+            if (scene == GameScenes.FLIGHT)
+            {
+                FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_FILE;
+                FlightDriver.FocusVesselAfterLoad = HighLogic.CurrentGame.flightState.activeVesselIdx;
+            }
+            HighLogic.LoadScene(scene);
+        }
+
+        // The objects each scene holds, then that scene's add-ons.
+        private void BuildScene(int index)
+        {
+            var scene = (GameScenes)index;
+            FlightGlobals.ready = false;
+            switch (scene)
+            {
+                case GameScenes.FLIGHT: BuildFlight(); break;
+                case GameScenes.MAINMENU:
+                    var cam = new GameObject("MainMenuCamera").AddComponent<Camera>();
+                    cam.tag = "MainCamera";
+                    break;
+            }
+            StartAddons(scene);
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            new HarmonyLib.Harmony("Seamless.Example").UnpatchAll(null);
+            EngineLoop.Reset();
+            FlightGlobals.Vessels.Clear();
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.ready = false;
+            MapView.MapIsEnabled = false;
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+
+namespace Seamless.Example
+{
+    public static class Program
+    {
+        // dotnet run --project example -- GAMEDIR STEP...
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("usage: Example GAMEDIR [scene=NAME] [wait=SECONDS] [key=KEYCODE] ...");
+                return 2;
+            }
+            using (var host = new Host(args[0]))
+            {
+                host.Start();
+                for (int i = 1; i < args.Length; i++) host.Run(args[i]);
+            }
+            return 0;
+        }
+    }
+}
