@@ -21,8 +21,6 @@ namespace Seamless.Example
         private readonly List<Type> addons = new List<Type>();
         private readonly List<Type> vesselModules = new List<Type>();
         private readonly HashSet<Type> startedOnce = new HashSet<Type>();
-        private ConfigNode gameNode;
-        private readonly Dictionary<ProtoVessel, ConfigNode> vesselNodes = new Dictionary<ProtoVessel, ConfigNode>();
 
         public Host(string gameDir)
         {
@@ -46,7 +44,8 @@ namespace Seamless.Example
             var logic = new GameObject("HighLogic");
             UnityEngine.Object.DontDestroyOnLoad(logic);
             logic.AddComponent<HighLogic>();
-            logic.AddComponent<KSP.UI.UIMasterController>();
+            logic.AddComponent<VolumeNormalizer>();
+            Interface();
             UISkinManager.TMPFont = GameFont();
             System = new SolarSystem();
 
@@ -55,7 +54,7 @@ namespace Seamless.Example
             string save = Directory.Exists(Path.Combine(GameDir, "saves"))
                 ? Directory.GetDirectories(Path.Combine(GameDir, "saves")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).FirstOrDefault()
                 : null;
-            if (save != null) LoadSave(save);
+            if (save != null) LoadSave(save, "persistent");
             SceneManager.LoadScene((int)GameScenes.MAINMENU);
             Frame();
         }
@@ -147,14 +146,18 @@ namespace Seamless.Example
         {
             var scene = (GameScenes)index;
             FlightGlobals.ready = false;
+            FlightGlobals.Vessels.Clear();
+            FlightGlobals.ActiveVessel = null;
+            MapView.MapIsEnabled = false;
             switch (scene)
             {
                 case GameScenes.FLIGHT: BuildFlight(); break;
-                case GameScenes.MAINMENU:
-                    var cam = new GameObject("MainMenuCamera").AddComponent<Camera>();
-                    cam.tag = "MainCamera";
-                    break;
+                case GameScenes.SPACECENTER: BuildSpaceCenter(); break;
+                case GameScenes.TRACKSTATION: BuildTrackingStation(); break;
+                case GameScenes.EDITOR: BuildEditor(); break;
+                case GameScenes.MAINMENU: BuildMainMenu(); break;
             }
+            foreach (CelestialBody b in FlightGlobals.Bodies) b.UpdatePosition();
             StartAddons(scene);
         }
 

@@ -128,6 +128,8 @@ namespace Seamless
         public KeyCode skipKey = KeyCode.Space;
         public KeyCode previewKey = KeyCode.KeypadMultiply;
         public float transitionTimeScale = 1f;
+        /// <summary>Fade the game's sound out while a transition runs.</summary>
+        public bool muteAudio = true;
 
         public bool showPlanetFacts = true;
         public bool debugLog = false;
@@ -236,6 +238,7 @@ namespace Seamless
                 Key(node, "previewKey", ref s.previewKey);
                 Bool(node, "debugLog", ref s.debugLog);
                 Float(node, "transitionTimeScale", ref s.transitionTimeScale);
+                Bool(node, "muteAudio", ref s.muteAudio);
                 Bool(node, "showPlanetFacts", ref s.showPlanetFacts);
                 Bool(node, "frameProbe", ref s.frameProbe);
             }

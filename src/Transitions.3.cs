@@ -226,7 +226,7 @@ namespace Seamless
             // The validity check holds only while PlanetariumCamera.fetch is still the camera
             // captured here. The starting body is the one nearest the camera's start point.
             BeginCommon(rig, () => start, () => PlanetariumCamera.fetch == pc, NearestBody(start, home), 10d, false, scene,
-                scene == GameScenes.EDITOR ? Kind.TrackingToEditor : Kind.TrackingToKsc);
+                scene == GameScenes.EDITOR ? Kind.TrackingToEditor : Kind.ToKsc);
             return true;
         }
 

@@ -409,7 +409,7 @@ namespace Seamless
 				return;
 			}
 			// a scene change that lands in the Space Center gets an arrival of its own
-			if ((kind == Kind.ToKsc || kind == Kind.SaveLoad || kind == Kind.None || kind == Kind.EditorExit) &&
+			if ((kind == Kind.ToKsc || kind == Kind.SaveLoad || kind == Kind.SpaceCenter || kind == Kind.EditorExit) &&
 			    HighLogic.LoadedScene == GameScenes.SPACECENTER) {
 				BeginArriveKsc();
 				return;

@@ -395,22 +395,24 @@ namespace Seamless
             {
                 // The delegate captures these locals rather than the fields, so later reassignment
                 // of retFrom or arrivePlan does not change the sampled path.
-                Vector3d home = rig.Home(), f0 = retFrom;
+                CamPose home = rig.Home(), f0 = retFrom;
                 Paths.Plan plan = arrivePlan;
                 Vector3d bpos = bp.position;
                 double R = bp.Radius;
-                // Each sample gives the camera distance and a view angle of 2·atan(TanV) at
-                // progress k. The second delegate returns turnW where ArriveHot holds at a point
-                // and 0 elsewhere; the rate and acceleration limits and 0.6 and 2 times
-                // zoomInSeconds are passed as well.
-                arrivePace = Pace.Build(new Pace.PoseAt(delegate(double k)
+                // Each sample gives the camera position, rotation and view tangent at progress k
+                // along the same path ArrivePose takes. The second delegate is the camera's
+                // distance to the anchor or to the surface, whichever is smaller; the rate and
+                // acceleration limits and 0.6 and 2 times zoomInSeconds are passed as well.
+                arrivePace = Pace.Build(
+                    (double k, out Vector3d c, out Quaternion r, out double tn) =>
                     {
-                        CamPose shot = Paths.Around(f0, home, anchor, bpos, R, k, plan,
-                            new Paths.Zoom(ZoomTo));
-                        float wk = 2f * (float)Math.Atan(shot.TanV);
-                        return new FramingSample(shot.Off.magnitude, wk, 0f);
-                    }),
-                    new Func<Vector3d, double>(delegate(Vector3d at) { return ArriveHot(at) ? turnW : 0; }),
+                        CamPose shot = plan != null ? Paths.Around(f0, home, anchor, bpos, R, k, plan, new Paths.Zoom(ZoomTo))
+                                                    : ZoomTo(f0, home, k);
+                        c = anchor + shot.Off;
+                        r = shot.Rot;
+                        tn = shot.TanV;
+                    },
+                    c => Math.Min((c - anchor).magnitude, (c - bpos).magnitude - R),
                     S.flightMaxRate, S.flightMaxAccel,
                     0.6 * S.zoomInSeconds, 2 * S.zoomInSeconds);
                 if (arrivePace != null)

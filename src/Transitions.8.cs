@@ -391,14 +391,20 @@ namespace Seamless
                 var plan = kscPlan;
                 Vector3d hp = home.position;
                 double R = home.Radius;
-                // Pace.Build samples poses along the same path KscApply will take and measures
-                // altitude above the surface, within flightMaxRate and flightMaxAccel; the last
-                // two arguments are 0.6 and 2.0 times zoomInSeconds, 3.6 and 12 s for a 6 s
-                // setting.
-                kscPace = Pace.Build(new Pace.PoseAt(
-                        gp => plan != null ? Paths.Around(from, to, anchor, hp, R, gp, plan, new Paths.Zoom(ZoomTo))
-                                           : ZoomTo(from, to, gp)),
-                    new Func<Vector3d, double>(gq => (gq - hp).magnitude - R),
+                // Pace.Build samples poses along the same path KscApply will take and measures the
+                // camera's distance to the anchor or to the surface, whichever is smaller, within
+                // flightMaxRate and flightMaxAccel; the last two arguments are 0.6 and 2.0 times
+                // zoomInSeconds, 3.6 and 12 s for a 6 s setting.
+                kscPace = Pace.Build(
+                    (double x, out Vector3d c, out Quaternion r, out double tn) =>
+                    {
+                        CamPose pose = plan != null ? Paths.Around(from, to, anchor, hp, R, x, plan, new Paths.Zoom(ZoomTo))
+                                                    : ZoomTo(from, to, x);
+                        c = anchor + pose.Off;
+                        r = pose.Rot;
+                        tn = pose.TanV;
+                    },
+                    c => Math.Min((c - anchor).magnitude, (c - hp).magnitude - R),
                     S.flightMaxRate, S.flightMaxAccel, 0.6 * S.zoomInSeconds, 2.0 * S.zoomInSeconds);
                 if (kscPace != null)
                 {

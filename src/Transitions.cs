@@ -242,9 +242,6 @@ namespace Seamless
         private int canvasScanFrame;
         private Vessel recovering;
 
-        private enum Phase { Idle, Depart, Travel, PendingLoad, Loading, Arrive, ArriveKsc, Return, FromBase, EditorIn, EditorSwitch, LaunchToFlight, Instant, Capture }
-        private enum Kind { Approach, ApproachKsc, Return, ReturnKsc, Editor, EditorToTracking, Launch, VesselSwitch, KscToTracking, QuickLoad, Revert, TransferLeave, TransferArrive, Quit, EditorSwitch, LaunchPad, RunwayLaunch, Scene }
-
         /// <summary>
         /// True only while a transition runs and has the interface hidden.
         /// </summary>

@@ -38,6 +38,7 @@ namespace UnityEngine
             Resume(false);
             foreach (MonoBehaviour mb in Running()) Send(mb, "LateUpdate");
             Camera.RenderAll();
+            GUIUtility.Pass(Running());
             Resume(true);
             Input.EndFrame();
         }
@@ -91,22 +92,25 @@ namespace UnityEngine
             Send(mb, "OnDestroy");
         }
 
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+
         /// <summary>Calls a message method by name, public or not, as Unity does.</summary>
         public static void Send(object target, string method)
         {
-            for (Type t = target.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            if (!messages.TryGetValue((target.GetType(), method), out MethodInfo m))
             {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic
-                    | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m == null) continue;
-                try
-                {
-                    object r = m.Invoke(target, null);
-                    if (r is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
-                }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
-                return;
+                for (Type t = target.GetType(); m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic
+                        | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                messages[(target.GetType(), method)] = m;
             }
+            if (m == null) return;
+            try
+            {
+                object r = m.Invoke(target, null);
+                if (r is IEnumerator e && target is MonoBehaviour mb) mb.StartCoroutine(e);
+            }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }
         }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)

@@ -34,8 +34,9 @@ public class FlightCamera : MonoBehaviour
 
     public bool updateActive { get { return updateOn; } }
     public float FieldOfView { get { return mainCamera != null ? mainCamera.fieldOfView : 60f; } }
-    public static float CamHdg { get { return fetch != null ? fetch.camHdg : 0f; } }
-    public static float CamPitch { get { return fetch != null ? fetch.camPitch : 0f; } }
+    public float minPitch = -1.5f, maxPitch = 1.5f;
+    public static float CamHdg { get { return fetch != null ? fetch.camHdg : 0f; } set { if (fetch != null) fetch.camHdg = value; } }
+    public static float CamPitch { get { return fetch != null ? fetch.camPitch : 0f; } set { if (fetch != null) fetch.camPitch = value; } }
 
     /// <summary>Builds the camera under its pivot.</summary>
     public static FlightCamera Create(string name)
@@ -151,6 +152,7 @@ public class ScaledCamera : MonoBehaviour
 {
     public static ScaledCamera Instance;
     public Transform tgtRef;
+    public Camera cam;
     public Camera galaxyCamera;
 
     protected virtual void Awake() { Instance = this; }

@@ -19,6 +19,51 @@ public static class FlightGlobals
     public static List<Vessel> VesselsLoaded { get { return Vessels.Where(v => v != null && v.loaded).ToList(); } }
     public static CelestialBody currentMainBody { get { return ActiveVessel != null ? ActiveVessel.mainBody : null; } }
 
+    /// <summary>Whether the game may save now, and why not.</summary>
+    public static ClearToSaveStatus ClearToSave()
+    {
+        Vessel v = ActiveVessel;
+        if (v == null) return ClearToSaveStatus.CLEAR;
+        if (v.mainBody != null && v.mainBody.atmosphere && v.altitude < v.mainBody.atmosphereDepth && !v.LandedOrSplashed)
+            return ClearToSaveStatus.NOT_IN_ATMOSPHERE;
+        if (v.FindPartModulesImplementing<ModuleEngines>().Any(e => e.EngineIgnited && e.finalThrust > 0))
+            return ClearToSaveStatus.NOT_UNDER_ACCELERATION;
+        return ClearToSaveStatus.CLEAR;
+    }
+
+    /// <summary>The player's switch: the game's own switch, forced past the save check.</summary>
+    public static void SetActiveVessel(Vessel v) { setActiveVessel(v, false, true); }
+
+    public static bool ForceSetActiveVessel(Vessel v) { return setActiveVessel(v, true, true); }
+
+    /// <summary>
+    /// Makes the vessel the active one. A loaded vessel is switched to in the scene; an unloaded
+    /// one is reached by saving the flight and loading it again focused on that vessel.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool setActiveVessel(Vessel v, bool force, bool fireEvents)
+    {
+        if (v == null || v == ActiveVessel) return false;
+        if (!force && ClearToSave() != ClearToSaveStatus.CLEAR) return false;
+        Vessel from = ActiveVessel;
+        if (!v.loaded)
+        {
+            if (fireEvents) GameEvents.onVesselSwitchingToUnloaded.Fire(from, v);
+            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_CACHE;
+            FlightDriver.FocusVesselAfterLoad = Vessels.IndexOf(v);
+            SwitchingToUnloaded?.Invoke(v);
+            HighLogic.LoadScene(GameScenes.FLIGHT);
+            return true;
+        }
+        ActiveVessel = v;
+        if (FlightCamera.fetch != null) FlightCamera.fetch.SetTarget(v.transform);
+        if (fireEvents) GameEvents.onVesselChange.Fire(v);
+        return true;
+    }
+
+    /// <summary>The game saves the flight before it reloads it on another vessel.</summary>
+    public static System.Action<Vessel> SwitchingToUnloaded;
+
     /// <summary>The planet the game starts on: the first body that is neither a star nor a moon.</summary>
     public static CelestialBody GetHomeBody()
     {
@@ -36,6 +81,8 @@ public static class FlightGlobals
         return Quaternion.LookRotation(north.normalized, up);
     }
 }
+
+public enum ClearToSaveStatus { CLEAR = 0, NOT_WHILE_ABOUT_TO_CRASH = 1, NOT_IN_ATMOSPHERE = 2, NOT_UNDER_ACCELERATION = 3, NOT_WHILE_THROTTLED_UP = 4, NOT_WHILE_MOVING_OVER_SURFACE = 5, NOT_IN_SPACE = 6 }
 
 /// <summary>What the player's input may do; a lock switches bits off.</summary>
 [System.Flags]

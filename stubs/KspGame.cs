@@ -82,6 +82,15 @@ public class FlightState
     public double universalTime;
     public int activeVesselIdx;
     public List<ProtoVessel> protoVessels = new List<ProtoVessel>();
+
+    public FlightState() { }
+
+    public FlightState(ConfigNode node)
+    {
+        universalTime = ConfigNum.Get(node, "UT");
+        activeVesselIdx = (int)ConfigNum.Get(node, "activeVessel");
+        foreach (ConfigNode v in node.GetNodes("VESSEL")) protoVessels.Add(new ProtoVessel(v));
+    }
 }
 
 public class Game
@@ -90,8 +99,74 @@ public class Game
 
     public string Title;
     public Modes Mode;
+    public GameScenes startScene = GameScenes.SPACECENTER;
+    public EditorFacility editorFacility = EditorFacility.VAB;
     public List<ProtoScenarioModule> scenarios = new List<ProtoScenarioModule>();
     public FlightState flightState = new FlightState();
+
+    public Game() { }
+
+    /// <summary>A saved game (a GAME node): its mode, scenarios and flights.</summary>
+    public Game(ConfigNode node)
+    {
+        Title = node.GetValue("Title");
+        Mode = (Modes)Enum.Parse(typeof(Modes), node.GetValue("Mode") ?? "SANDBOX", true);
+        if (node.HasValue("scene")) startScene = (GameScenes)Enum.Parse(typeof(GameScenes), node.GetValue("scene"), true);
+        foreach (ConfigNode s in node.GetNodes("SCENARIO")) scenarios.Add(new ProtoScenarioModule(s));
+        flightState = new FlightState(node.GetNode("FLIGHTSTATE") ?? new ConfigNode("FLIGHTSTATE"));
+    }
+
+    /// <summary>Starts playing the game: its time, then its scene (a flight on its active vessel).</summary>
+    public void Start()
+    {
+        Planetarium.UniversalTime = flightState.universalTime;
+        bool flight = startScene == GameScenes.FLIGHT && flightState.activeVesselIdx >= 0
+            && flightState.activeVesselIdx < flightState.protoVessels.Count;
+        if (flight)
+        {
+            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_FILE;
+            FlightDriver.FocusVesselAfterLoad = flightState.activeVesselIdx;
+        }
+        HighLogic.LoadScene(flight ? GameScenes.FLIGHT : GameScenes.SPACECENTER);
+    }
+}
+
+/// <summary>Reads the game's saves: saves/&lt;folder&gt;/&lt;name&gt;.sfs under the game folder.</summary>
+public static class GamePersistence
+{
+    public static Game LoadGame(string filename, string saveFolder)
+    {
+        string path = System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "saves", saveFolder, filename + ".sfs");
+        ConfigNode root = ConfigNode.Load(path);
+        ConfigNode game = root != null ? root.GetNode("GAME") : null;
+        return game != null ? new Game(game) : null;
+    }
+}
+
+/// <summary>The quickload: the folder's quicksave, or another of its saves, loaded and started.</summary>
+public static class QuickSaveLoad
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void quickLoad(string filename)
+    {
+        Game g = GamePersistence.LoadGame(filename, HighLogic.SaveFolder);
+        if (g == null) return;
+        HighLogic.CurrentGame = g;
+        g.Start();
+    }
+}
+
+/// <summary>The Space Center's pause menu, whose load dialog ends by loading the chosen save.</summary>
+public static class KSCPauseMenu
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void onPipelineFinished(string saveName)
+    {
+        Game g = GamePersistence.LoadGame(saveName, HighLogic.SaveFolder);
+        if (g == null) return;
+        HighLogic.CurrentGame = g;
+        g.Start();
+    }
 }
 
 public class AlarmTypeBase

@@ -68,6 +68,7 @@ namespace KSP.UI
     {
         public static UIMasterController Instance;
         public Canvas mainCanvas, appCanvas;
+        public Camera uiCamera;
 
         public bool IsUIShowing { get; private set; } = true;
 
@@ -82,6 +83,7 @@ namespace KSP.UI
 
         private void SetCanvases(bool on)
         {
+            if (uiCamera != null) uiCamera.enabled = on;
             if (mainCanvas != null) mainCanvas.enabled = on;
             if (appCanvas != null) appCanvas.enabled = on;
         }

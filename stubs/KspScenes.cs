@@ -139,6 +139,7 @@ public static class GameEvents
     public static EventVoid onHideUI = new EventVoid("onHideUI");
     public static EventVoid onShowUI = new EventVoid("onShowUI");
     public static EventVoid onGUIApplicationLauncherReady = new EventVoid("onGUIApplicationLauncherReady");
+    public static EventData<Vessel> onVesselChange = new EventData<Vessel>("onVesselChange");
     public static EventData<Vessel> onVesselWasModified = new EventData<Vessel>("onVesselWasModified");
     public static EventData<Vessel, Vessel> onVesselSwitchingToUnloaded = new EventData<Vessel, Vessel>("onVesselSwitchingToUnloaded");
     public static EventData<GameScenes> onLevelWasLoaded = new EventData<GameScenes>("onLevelWasLoaded");

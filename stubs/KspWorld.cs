@@ -41,6 +41,7 @@ public class CelestialBody : MonoBehaviour
     public double rotationPeriod;
     public double initialRotation;
     public bool tidallyLocked;
+    public bool ocean;
     public bool isStar;
     public CelestialBody referenceBody;
     public Orbit orbit;
@@ -66,7 +67,7 @@ public class CelestialBody : MonoBehaviour
     public Vector3d AbsoluteAt(double ut)
     {
         if (referenceBody == null || orbit == null) return Vector3d.zero;
-        return referenceBody.AbsoluteAt(ut) + orbit.getRelativePositionAtUT(ut);
+        return referenceBody.AbsoluteAt(ut) + orbit.getRelativePositionAtUT(ut).xzy;
     }
 
     public Vector3d getPositionAtUT(double ut) { return AbsoluteAt(ut) - FloatingOrigin.Offset; }
@@ -96,24 +97,41 @@ public class CelestialBody : MonoBehaviour
 
     public double GetAltitude(Vector3d worldPos) { return (worldPos - position).magnitude - Radius; }
 
-    /// <summary>Latitude of a world position, in degrees.</summary>
-    public double GetLatitude(Vector3d worldPos)
+    /// <summary>The terrain's height above sea level, never below it unless asked.</summary>
+    public double TerrainAltitude(double latitude, double longitude, bool allowNegative)
     {
+        double h = pqsController != null ? pqsController.surfaceHeight : 0;
+        return allowNegative ? h : Math.Max(0, h);
+    }
+
+    /// <summary>Latitude of a world position, in degrees.</summary>
+    public double GetLatitude(Vector3d worldPos, bool worldIsScaled = false)
+    {
+        if (worldIsScaled) worldPos = ScaledSpace.ScaledToLocalSpace(worldPos);
         Vector3d d = (worldPos - position).normalized;
         return Math.Asin(Math.Max(-1, Math.Min(1, d.y))) * 180.0 / Math.PI;
     }
 
     /// <summary>Longitude of a world position, in degrees, against the body's turn.</summary>
-    public double GetLongitude(Vector3d worldPos)
+    public double GetLongitude(Vector3d worldPos, bool worldIsScaled = false)
     {
+        if (worldIsScaled) worldPos = ScaledSpace.ScaledToLocalSpace(worldPos);
         Vector3 local = Quaternion.Inverse(RotationAt(Planetarium.GetUniversalTime())) * (Vector3)(worldPos - position);
         return Math.Atan2(local.z, local.x) * 180.0 / Math.PI;
     }
 
-    protected virtual void LateUpdate()
+    protected virtual void LateUpdate() { UpdatePosition(); }
+
+    /// <summary>Places the body, and its scaled-space model, where it is at this time.</summary>
+    public void UpdatePosition()
     {
         transform.position = position;
         transform.rotation = RotationAt(Planetarium.GetUniversalTime());
+        if (scaledBody != null)
+        {
+            scaledBody.transform.position = ScaledSpace.LocalToScaledSpace(position);
+            scaledBody.transform.rotation = transform.rotation;
+        }
     }
 }
 
@@ -228,24 +246,18 @@ public class Orbit
         ahead = side * Math.Cos(w) - node * Math.Sin(w);
     }
 
+    /// <summary>The position relative to the body, in the orbit frame (the world's y and z swapped).</summary>
     public Vector3d getRelativePositionAtUT(double ut)
     {
         double nu = TrueAnomalyAtUT(ut);
         double r = P / (1 + eccentricity * Math.Cos(nu));
         Frame(out Vector3d pe, out Vector3d ahead);
-        return (pe * Math.Cos(nu) + ahead * Math.Sin(nu)) * r;
+        return ((pe * Math.Cos(nu) + ahead * Math.Sin(nu)) * r).xzy;
     }
 
-    public Vector3d getOrbitalVelocityAtUT(double ut)
-    {
-        double nu = TrueAnomalyAtUT(ut);
-        Frame(out Vector3d pe, out Vector3d ahead);
-        return (pe * -Math.Sin(nu) + ahead * (eccentricity + Math.Cos(nu))) * Math.Sqrt(Mu / P);
-    }
+    public Vector3d getPositionAtUT(double ut) { return referenceBody.getPositionAtUT(ut) + getRelativePositionAtUT(ut).xzy; }
 
-    public Vector3d getPositionAtUT(double ut) { return referenceBody.getPositionAtUT(ut) + getRelativePositionAtUT(ut); }
-
-    /// <summary>The position relative to the body now.</summary>
+    /// <summary>The position relative to the body now, in the orbit frame.</summary>
     public Vector3d pos { get { return getRelativePositionAtUT(Planetarium.GetUniversalTime()); } }
 }
 
@@ -301,6 +313,19 @@ public class ProtoPartSnapshot
 {
     public string partName;
     public Vector3 position;
+    public List<ConfigNode> modules = new List<ConfigNode>();
+
+    public ProtoPartSnapshot(ConfigNode node)
+    {
+        partName = node.GetValue("name");
+        string pos = node.GetValue("pos");
+        if (pos != null)
+        {
+            double[] f = pos.Split(',').Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            position = new Vector3((float)f[0], (float)f[1], (float)f[2]);
+        }
+        modules.AddRange(node.GetNodes("MODULE"));
+    }
 }
 
 public class ManeuverNode
@@ -325,9 +350,75 @@ public class VesselModule : MonoBehaviour
     public void Save(ConfigNode node) { OnSave(node); }
 }
 
+/// <summary>How far from the active vessel another one is loaded and unloaded, by situation.</summary>
+public class VesselRanges
+{
+    public class Situation
+    {
+        public float load, unload, pack, unpack;
+
+        public Situation(float load, float unload, float pack, float unpack)
+        {
+            this.load = load; this.unload = unload; this.pack = pack; this.unpack = unpack;
+        }
+
+        public Situation(Situation s) : this(s.load, s.unload, s.pack, s.unpack) { }
+    }
+
+    public Situation prelaunch = new Situation(2250, 2500, 350, 200), landed = new Situation(2250, 2500, 350, 200),
+        splashed = new Situation(2250, 2500, 350, 200), flying = new Situation(2250, 22500, 25000, 2000),
+        subOrbital = new Situation(2250, 15000, 10000, 200), orbit = new Situation(2250, 2500, 350, 200),
+        escaping = new Situation(2250, 2500, 350, 200);
+
+    public VesselRanges() { }
+
+    public VesselRanges(VesselRanges r)
+    {
+        prelaunch = new Situation(r.prelaunch); landed = new Situation(r.landed); splashed = new Situation(r.splashed);
+        flying = new Situation(r.flying); subOrbital = new Situation(r.subOrbital); orbit = new Situation(r.orbit);
+        escaping = new Situation(r.escaping);
+    }
+
+    public Situation GetSituationRanges(Vessel.Situations s)
+    {
+        switch (s)
+        {
+            case Vessel.Situations.PRELAUNCH: return prelaunch;
+            case Vessel.Situations.LANDED: return landed;
+            case Vessel.Situations.SPLASHED: return splashed;
+            case Vessel.Situations.FLYING: return flying;
+            case Vessel.Situations.SUB_ORBITAL: return subOrbital;
+            case Vessel.Situations.ESCAPING: return escaping;
+            default: return orbit;
+        }
+    }
+}
+
+public enum DiscoveryLevels { None = 0, Presence = 1, Name = 4, StateVectors = 8, Appearance = 16, Owned = 29 }
+
+public class DiscoveryInfo
+{
+    public DiscoveryLevels Level = DiscoveryLevels.Owned;
+}
+
+public class ProtoCrewMember
+{
+    public string name;
+}
+
+/// <summary>Where the vessels' physics goes on and off rails.</summary>
+public static class OrbitPhysicsManager
+{
+    /// <summary>The frame before which no vessel comes off rails.</summary>
+    public static int HoldUntilFrame;
+
+    public static void HoldVesselUnpack(int frames = 1) { HoldUntilFrame = Math.Max(HoldUntilFrame, Time.frameCount + frames); }
+}
+
 public class Vessel : MonoBehaviour
 {
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
+    public enum State { INACTIVE, ACTIVE, DEAD }
 
     public string vesselName;
     public VesselType vesselType = VesselType.Ship;
@@ -348,6 +439,10 @@ public class Vessel : MonoBehaviour
     public List<Part> parts = new List<Part>();
     public Part rootPart;
     public readonly List<VesselModule> vesselModules = new List<VesselModule>();
+    public VesselRanges vesselRanges = new VesselRanges();
+    public DiscoveryInfo DiscoveryInfo = new DiscoveryInfo();
+    public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
+    public State state { get { return destroyed ? State.DEAD : isActiveVessel ? State.ACTIVE : State.INACTIVE; } }
 
     public Orbit orbit { get { return orbitDriver != null ? orbitDriver.orbit : null; } }
     public CelestialBody mainBody { get { return orbit != null ? orbit.referenceBody : null; } }
@@ -362,7 +457,7 @@ public class Vessel : MonoBehaviour
         CelestialBody b = mainBody;
         if (b == null) return (Vector3d)transform.position;
         if (LandedOrSplashed) return b.GetWorldSurfacePosition(latitude, longitude, surfaceAltitude);
-        return b.position + orbit.pos;
+        return b.position + orbit.pos.xzy;
     }
 
     public Vector3d CoMD { get { return GetWorldPos3D(); } }
@@ -381,10 +476,47 @@ public class Vessel : MonoBehaviour
 
     private int loadedFrames;
 
-    // A loaded vessel comes off rails once its physics has settled for a few frames.
+    public int GetCrewCount() { return crew.Count; }
+
+    /// <summary>The situation as the game words it, with the body.</summary>
+    public static string GetSituationString(Vessel v)
+    {
+        string b = v.mainBody != null ? LingoonaGrammarExtensions.LocalizeRemoveGender(v.mainBody.displayName) : "";
+        switch (v.situation)
+        {
+            case Situations.LANDED: return "Landed at " + b;
+            case Situations.SPLASHED: return "Splashed down at " + b;
+            case Situations.PRELAUNCH: return "Ready to launch from " + b;
+            case Situations.FLYING: return "Flying over " + b;
+            case Situations.SUB_ORBITAL: return "Sub-orbital, " + b;
+            case Situations.ORBITING: return "Orbiting " + b;
+            case Situations.ESCAPING: return "Escaping " + b;
+            default: return "Docked";
+        }
+    }
+
+    /// <summary>Brings the vessel's parts into the scene; it starts on rails.</summary>
+    public void Load()
+    {
+        if (loaded) return;
+        loaded = true;
+        packed = true;
+        loadedFrames = 0;
+    }
+
+    public void Unload() { loaded = false; packed = true; }
+
+    public void GoOnRails() { packed = true; loadedFrames = 0; }
+
+    // The game's ranges: a loaded vessel far from the active one is unloaded; one that has
+    // settled for a few frames comes off rails unless unpacking is held.
     protected virtual void Update()
     {
-        if (loaded && packed && ++loadedFrames > 10) packed = false;
+        Vessel active = FlightGlobals.ActiveVessel;
+        if (loaded && active != null && active != this
+            && (GetWorldPos3D() - active.GetWorldPos3D()).magnitude > vesselRanges.GetSituationRanges(situation).unload)
+            Unload();
+        if (loaded && packed && ++loadedFrames > 10 && Time.frameCount >= OrbitPhysicsManager.HoldUntilFrame) packed = false;
     }
 
     protected virtual void LateUpdate()
@@ -393,17 +525,97 @@ public class Vessel : MonoBehaviour
     }
 }
 
+/// <summary>A saved orbit (an ORBIT node), around a body named by REF.</summary>
+public class OrbitSnapshot
+{
+    public double semiMajorAxis, eccentricity, inclination, argOfPeriapsis, LAN, meanAnomalyAtEpoch, epoch;
+    public int ReferenceBodyIndex;
+
+    public OrbitSnapshot(ConfigNode node)
+    {
+        semiMajorAxis = ConfigNum.Get(node, "SMA"); eccentricity = ConfigNum.Get(node, "ECC");
+        inclination = ConfigNum.Get(node, "INC"); argOfPeriapsis = ConfigNum.Get(node, "LPE");
+        LAN = ConfigNum.Get(node, "LAN"); meanAnomalyAtEpoch = ConfigNum.Get(node, "MNA"); epoch = ConfigNum.Get(node, "EPH");
+        ReferenceBodyIndex = FlightGlobals.Bodies.FindIndex(b => b.bodyName == node.GetValue("REF"));
+    }
+
+    public Orbit Load()
+    {
+        return new Orbit(inclination, eccentricity, semiMajorAxis, LAN, argOfPeriapsis, meanAnomalyAtEpoch, epoch,
+            FlightGlobals.Bodies[ReferenceBodyIndex]);
+    }
+}
+
+internal static class ConfigNum
+{
+    public static double Get(ConfigNode n, string key)
+    {
+        string v = n.GetValue(key);
+        return v != null ? double.Parse(v, System.Globalization.CultureInfo.InvariantCulture) : 0;
+    }
+}
+
+/// <summary>A vessel as the save holds it (a VESSEL node).</summary>
 public class ProtoVessel
 {
+    public Guid vesselID = Guid.NewGuid();
+    public uint persistentId;
+    public Vessel.Situations situation;
+    public double latitude, longitude, altitude, launchTime;
+    public OrbitSnapshot orbitSnapShot;
+    public List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
     public string vesselName;
     public VesselType vesselType = VesselType.Ship;
     public Vessel vesselRef;
     public ConfigNode flightPlan;
+    public ConfigNode vesselModules;
     public List<ProtoPartSnapshot> protoPartSnapshots = new List<ProtoPartSnapshot>();
+
+    public ProtoVessel(ConfigNode node)
+    {
+        vesselName = node.GetValue("name");
+        vesselType = (VesselType)Enum.Parse(typeof(VesselType), node.GetValue("type") ?? "Ship", true);
+        situation = (Vessel.Situations)Enum.Parse(typeof(Vessel.Situations), node.GetValue("sit") ?? "ORBITING", true);
+        launchTime = ConfigNum.Get(node, "lct");
+        persistentId = (uint)ConfigNum.Get(node, "persistentId");
+        latitude = ConfigNum.Get(node, "lat");
+        longitude = ConfigNum.Get(node, "lon");
+        altitude = ConfigNum.Get(node, "alt");
+        orbitSnapShot = new OrbitSnapshot(node.GetNode("ORBIT"));
+        foreach (ConfigNode p in node.GetNodes("PART"))
+        {
+            protoPartSnapshots.Add(new ProtoPartSnapshot(p));
+            foreach (string c in p.GetValues("crew")) crew.Add(new ProtoCrewMember { name = c });
+        }
+        flightPlan = node.GetNode("FLIGHTPLAN");
+        vesselModules = node.GetNode("VESSELMODULES") ?? new ConfigNode("VESSELMODULES");
+    }
+
+    public List<ProtoCrewMember> GetVesselCrew() { return crew; }
 }
 
+/// <summary>
+/// A body's terrain sphere: on or off, with the transform it builds its detail around, and a
+/// surface at a set height above sea level.
+/// </summary>
 public class PQS : MonoBehaviour
 {
+    public bool isActive = true;
+    public Transform target;
+    public double radiusMax;
+    /// <summary>The terrain's height above the body's radius.</summary>
+    public double surfaceHeight;
+
+    public void ActivateSphere() { isActive = true; }
+    public void DeactivateSphere() { isActive = false; }
+    public void SetTarget(Transform t) { target = t; }
+
+    /// <summary>The body's transform module runs before each terrain update while the sphere is on.</summary>
+    protected virtual void Update()
+    {
+        if (!isActive) return;
+        foreach (PQSMod_CelestialBodyTransform m in GetComponentsInChildren<PQSMod_CelestialBodyTransform>()) m.OnPreUpdate();
+    }
 }
 
 public class PQSMod : MonoBehaviour
@@ -414,6 +626,10 @@ public class PQSMod : MonoBehaviour
 public class PQSMod_CelestialBodyTransform : PQSMod
 {
     public double deactivateAltitude;
+    public int preUpdates;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnPreUpdate() { preUpdates++; }
 }
 
 public static class Planetarium

@@ -34,6 +34,11 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get { return SceneManager.IndexOf(handle); } }
         public string name { get { return handle == DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : "Scene " + buildIndex; } }
         public bool isLoaded { get { return SceneManager.Loaded(handle); } }
+        public static bool operator ==(Scene a, Scene b) { return a.handle == b.handle; }
+        public static bool operator !=(Scene a, Scene b) { return a.handle != b.handle; }
+        public override bool Equals(object o) { return o is Scene s && s.handle == handle; }
+        public override int GetHashCode() { return handle; }
+
         public bool IsValid() { return handle == DontDestroyOnLoadHandle || SceneManager.IndexOf(handle) >= 0; }
 
         public GameObject[] GetRootGameObjects()

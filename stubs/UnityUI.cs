@@ -55,20 +55,6 @@ namespace UnityEngine
             }
         }
     }
-
-    public static class TransformSearch
-    {
-        /// <summary>The component on this transform or the nearest one above it.</summary>
-        public static T GetComponentInParent<T>(this Transform t) where T : Component
-        {
-            for (; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return null;
-        }
-    }
 }
 
 namespace UnityEngine.UI
