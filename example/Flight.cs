@@ -24,7 +24,8 @@ namespace Seamless.Example
         {
             Game game = FlightDriver.StartupBehaviour == FlightDriver.StartupBehaviours.RESUME_SAVED_CACHE
                 && FlightDriver.FlightStateCache != null ? FlightDriver.FlightStateCache : HighLogic.CurrentGame;
-            FloatingOrigin.Offset = Vector3d.zero;
+            Origin(Vector3d.zero);
+            if (FlightDriver.StartupBehaviour == FlightDriver.StartupBehaviours.NEW_FROM_FILE) NewCraft(game);
             foreach (ProtoVessel pv in game.flightState.protoVessels) FlightGlobals.Vessels.Add(MakeVessel(pv));
             int focus = FlightDriver.FocusVesselAfterLoad;
             Vessel active = focus >= 0 && focus < FlightGlobals.Vessels.Count ? FlightGlobals.Vessels[focus] : FlightGlobals.Vessels.FirstOrDefault();
@@ -32,7 +33,7 @@ namespace Seamless.Example
             if (active != null)
             {
                 // The world's origin stays near the active vessel.
-                FloatingOrigin.Offset = active.GetWorldPos3D();
+                Origin(active.GetWorldPos3D());
                 foreach (Vessel v in FlightGlobals.Vessels)
                     if (v == active || (v.GetWorldPos3D() - active.GetWorldPos3D()).magnitude < v.vesselRanges.GetSituationRanges(v.situation).load)
                         v.Load();
@@ -50,6 +51,29 @@ namespace Seamless.Example
             Cameras(fc.transform);
             new GameObject("CameraManager").AddComponent<CameraManager>();
             FlightGlobals.ready = true;
+        }
+
+        // A launch: the craft file's parts become a new vessel standing on the launch site, and
+        // the game keeps the flight as launched for a revert.
+        private void NewCraft(Game game)
+        {
+            ConfigNode craft = ConfigNode.Load(FlightDriver.newShipToLoadPath);
+            Transform site = System.Setup.GetSpaceCenterFacility(FlightDriver.LaunchSiteName).facilityTransform;
+            Vector3d at = (Vector3d)site.position + (Vector3d)(site.up * 10f);
+            var vn = new ConfigNode("VESSEL");
+            vn.AddValue("name", craft.GetValue("ship"));
+            vn.AddValue("sit", "PRELAUNCH");
+            vn.AddValue("lct", Planetarium.GetUniversalTime().ToString("R", CultureInfo.InvariantCulture));
+            vn.AddValue("lat", System.Kerbin.GetLatitude(at).ToString("R", CultureInfo.InvariantCulture));
+            vn.AddValue("lon", System.Kerbin.GetLongitude(at).ToString("R", CultureInfo.InvariantCulture));
+            vn.AddValue("alt", System.Kerbin.GetAltitude(at).ToString("R", CultureInfo.InvariantCulture));
+            ConfigNode orbit = vn.AddNode("ORBIT");
+            orbit.AddValue("SMA", System.Kerbin.Radius);
+            orbit.AddValue("REF", "Kerbin");
+            foreach (ConfigNode p in craft.GetNodes("PART")) vn.AddNode(p);
+            game.flightState.protoVessels.Add(new ProtoVessel(vn));
+            game.flightState.activeVesselIdx = FlightDriver.FocusVesselAfterLoad = game.flightState.protoVessels.Count - 1;
+            FlightDriver.FlightStateCache = game;
         }
 
         private Vessel MakeVessel(ProtoVessel pv)

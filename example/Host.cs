@@ -39,7 +39,11 @@ namespace Seamless.Example
                 foreach (string cfg in Directory.GetFiles(gameData, "*.cfg", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
                     GameDatabase.Instance.configs.Add(ConfigNode.Load(cfg));
 
+            // The game's state as it starts.
             HighLogic.LoadedScene = GameScenes.LOADING;
+            EditorDriver.editorFacility = EditorFacility.VAB;
+            FlightDriver.FlightStateCache = null;
+            InputLockManager.ClearControlLocks();
             SceneManager.BuildScene = BuildScene;
             var logic = new GameObject("HighLogic");
             UnityEngine.Object.DontDestroyOnLoad(logic);
@@ -50,6 +54,7 @@ namespace Seamless.Example
             System = new SolarSystem();
 
             LoadAddons();
+            FlightGlobals.SwitchingToUnloaded = v => SaveFlight();
             StartAddons(GameScenes.LOADING);
             string save = Directory.Exists(Path.Combine(GameDir, "saves"))
                 ? Directory.GetDirectories(Path.Combine(GameDir, "saves")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).FirstOrDefault()
@@ -122,16 +127,30 @@ namespace Seamless.Example
             {
                 case "wait": Wait(double.Parse(arg, CultureInfo.InvariantCulture)); return;
                 case "key": Input.KeysDown.Add((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
-                case "scene": ChangeScene((GameScenes)Enum.Parse(typeof(GameScenes), arg, true)); break;
+                case "scene": ChangeScene(arg); break;
+                case "launch": Launch(arg); break;
+                case "switch": Switch(arg); break;
+                case "revert": Revert(); break;
+                case "recover": Recover(); break;
+                case "quickload": QuickLoad(); break;
+                case "load": Load(arg); break;
                 default: throw new ArgumentException("unknown step " + step);
             }
             Frame();
         }
 
-        // A plain scene change as the game's buttons make it: the flight is saved when it is
-        // left, a flight is resumed at the save's active vessel.
-        public void ChangeScene(GameScenes scene)
+        // A plain scene change as the game's buttons make it: VAB and SPH name the editor's
+        // facility, the flight is saved when it is left, a flight is resumed at the save's
+        // active vessel.
+        public void ChangeScene(string name)
         {
+            GameScenes scene;
+            if (name == "VAB" || name == "SPH")
+            {
+                EditorDriver.editorFacility = name == "SPH" ? EditorFacility.SPH : EditorFacility.VAB;
+                scene = GameScenes.EDITOR;
+            }
+            else scene = (GameScenes)Enum.Parse(typeof(GameScenes), name, true);
             if (HighLogic.LoadedScene == GameScenes.FLIGHT) SaveFlight();
             if (scene == GameScenes.FLIGHT)
             {
@@ -159,6 +178,65 @@ namespace Seamless.Example
             }
             foreach (CelestialBody b in FlightGlobals.Bodies) b.UpdatePosition();
             StartAddons(scene);
+        }
+
+        // A new craft from the save's Ships folder (VAB or SPH) launched to the pad or the
+        // runway, from the editor or from the Space Center or Tracking Station.
+        private void Launch(string craft)
+        {
+            string ships = Path.Combine(GameDir, "saves", HighLogic.SaveFolder, "Ships");
+            string path = new[] { "VAB", "SPH" }.Select(f => Path.Combine(ships, f, craft + ".craft")).First(File.Exists);
+            bool sph = Path.GetFileName(Path.GetDirectoryName(path)) == "SPH";
+            EditorDriver.editorFacility = HighLogic.CurrentGame.editorFacility = sph ? EditorFacility.SPH : EditorFacility.VAB;
+            if (EditorLogic.fetch != null) EditorLogic.fetch.ship.shipName = ConfigNode.Load(path).GetValue("ship");
+            FlightDriver.newShipToLoadPath = path;
+            FlightDriver.LaunchSiteName = sph ? "Runway" : "LaunchPad";
+            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.NEW_FROM_FILE;
+            if (HighLogic.LoadedScene == GameScenes.FLIGHT) SaveFlight();
+            HighLogic.LoadScene(GameScenes.FLIGHT);
+        }
+
+        // The player's switch to another vessel of the flight, by name.
+        private void Switch(string name)
+        {
+            FlightGlobals.SetActiveVessel(FlightGlobals.Vessels.First(v => v.vesselName == name));
+        }
+
+        // Revert to launch: the flight as it was when the craft was launched.
+        private void Revert()
+        {
+            GameEvents.OnRevertToLaunchFlightState.Fire(FlightDriver.FlightStateCache.flightState);
+            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_CACHE;
+            HighLogic.LoadScene(GameScenes.FLIGHT);
+        }
+
+        // Recovery of the active vessel: it leaves the save, and the game goes to the Space Center.
+        private void Recover()
+        {
+            Vessel v = FlightGlobals.ActiveVessel;
+            SaveFlight();
+            GameEvents.OnVesselRecoveryRequested.Fire(v);
+            HighLogic.CurrentGame.flightState.protoVessels.Remove(v.protoVessel);
+            HighLogic.CurrentGame.flightState.activeVesselIdx = 0;
+            HighLogic.LoadScene(GameScenes.SPACECENTER);
+        }
+
+        private void QuickLoad()
+        {
+            if (HighLogic.LoadedScene == GameScenes.FLIGHT) SaveFlight();
+            QuickSaveLoad.quickLoad("quicksave");
+        }
+
+        // From the main menu a save folder is loaded and resumed; elsewhere a save of the current
+        // folder is loaded through the Space Center's load dialog.
+        private void Load(string save)
+        {
+            if (HighLogic.LoadedScene == GameScenes.MAINMENU)
+            {
+                LoadSave(save, "persistent");
+                HighLogic.CurrentGame.Start();
+            }
+            else KSCPauseMenu.onPipelineFinished(save);
         }
 
         public void Dispose()

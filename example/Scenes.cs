@@ -36,6 +36,14 @@ namespace Seamless.Example
             return c;
         }
 
+        // The world's origin, which the game keeps near the camera's subject, and the bodies
+        // placed from it.
+        private static void Origin(Vector3d absolute)
+        {
+            FloatingOrigin.Offset = absolute;
+            foreach (CelestialBody b in FlightGlobals.Bodies) b.UpdatePosition();
+        }
+
         // The sky camera in scaled space following the given camera, the galaxy behind it and
         // the map camera on the home planet.
         private void Cameras(Transform follow)
@@ -62,9 +70,8 @@ namespace Seamless.Example
         // CameraTransform, which turns about the pivot on the ground.
         private void BuildSpaceCenter()
         {
-            FloatingOrigin.Offset = Vector3d.zero;
-            FloatingOrigin.Offset = System.KscAbsolute();
-            System.Kerbin.UpdatePosition();
+            Origin(Vector3d.zero);
+            Origin(System.KscAbsolute());
             var sc = new GameObject("SpaceCenter").AddComponent<SpaceCenter>();
             sc.Latitude = SolarSystem.KscLatitude;
             sc.Longitude = SolarSystem.KscLongitude;
@@ -79,16 +86,23 @@ namespace Seamless.Example
             fc.transform.SetParent(ct.transform, false);
             EngineLoop.Send(scc, "UpdateTransform");
             Cameras(fc.transform);
+            UnloadedVessels();
+        }
+
+        // Outside flight the save's vessels are in the scene unloaded, as the game keeps them.
+        private void UnloadedVessels()
+        {
+            foreach (ProtoVessel pv in HighLogic.CurrentGame.flightState.protoVessels)
+                FlightGlobals.Vessels.Add(MakeVessel(pv));
         }
 
         // The Tracking Station: the map camera over the home planet, in scaled space.
         private void BuildTrackingStation()
         {
-            FloatingOrigin.Offset = Vector3d.zero;
-            FloatingOrigin.Offset = System.KscAbsolute();
+            Origin(Vector3d.zero);
+            Origin(System.KscAbsolute());
             Cameras(null);
-            foreach (ProtoVessel pv in HighLogic.CurrentGame.flightState.protoVessels)
-                FlightGlobals.Vessels.Add(MakeVessel(pv));
+            UnloadedVessels();
         }
 
         // The editor: the facility's building around the construction space, its doors open on
@@ -96,8 +110,8 @@ namespace Seamless.Example
         private void BuildEditor()
         {
             // The building stands on its own, far from the planet's scenery.
-            FloatingOrigin.Offset = Vector3d.zero;
-            FloatingOrigin.Offset = System.KscAbsolute() + (Vector3d)(System.Kerbin.GetSurfaceNVector(SolarSystem.KscLatitude, SolarSystem.KscLongitude) * 200000.0);
+            Origin(Vector3d.zero);
+            Origin(System.KscAbsolute() + System.Kerbin.GetSurfaceNVector(SolarSystem.KscLatitude, SolarSystem.KscLongitude) * 200000.0);
             bool sph = EditorDriver.editorFacility == EditorFacility.SPH;
             var logic = new GameObject("EditorLogic").AddComponent<EditorLogic>();
             logic.ship = new ShipConstruct { shipName = EditorShip ?? "Untitled Space Craft" };
@@ -144,8 +158,8 @@ namespace Seamless.Example
         // The main menu: its camera looking at the planet scene, lit by a sun, and its buttons.
         private void BuildMainMenu()
         {
-            FloatingOrigin.Offset = Vector3d.zero;
-            FloatingOrigin.Offset = System.KscAbsolute();
+            Origin(Vector3d.zero);
+            Origin(System.KscAbsolute());
             var menu = new GameObject("MainMenu").AddComponent<MainMenu>();
             var env = menu.gameObject.AddComponent<MainMenuEnvLogic>();
             menu.envLogic = env;

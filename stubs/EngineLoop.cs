@@ -43,7 +43,7 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        /// <summary>The engine stops: every object goes, time starts again at zero.</summary>
+        /// <summary>The engine stops: every object goes; the clocks keep running.</summary>
         public static void Reset()
         {
             foreach (Object o in Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList()) Object.Destroy(o);
@@ -51,8 +51,6 @@ namespace UnityEngine
             awake.Clear();
             started.Clear();
             routines.Clear();
-            Time.frameCount = 0;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
             Time.timeScale = 1f;
             Input.EndFrame();
             SceneManagement.SceneManager.Reset();

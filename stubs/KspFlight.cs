@@ -49,9 +49,9 @@ public static class FlightGlobals
         if (!v.loaded)
         {
             if (fireEvents) GameEvents.onVesselSwitchingToUnloaded.Fire(from, v);
-            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_CACHE;
-            FlightDriver.FocusVesselAfterLoad = Vessels.IndexOf(v);
             SwitchingToUnloaded?.Invoke(v);
+            FlightDriver.StartupBehaviour = FlightDriver.StartupBehaviours.RESUME_SAVED_FILE;
+            FlightDriver.FocusVesselAfterLoad = Vessels.IndexOf(v);
             HighLogic.LoadScene(GameScenes.FLIGHT);
             return true;
         }
@@ -108,6 +108,7 @@ public static class InputLockManager
     public static void RemoveControlLock(string lockID) { locks.Remove(lockID); }
     public static ControlTypes GetControlLock(string lockID) { return locks.TryGetValue(lockID, out ControlTypes c) ? c : ControlTypes.None; }
     public static bool IsLocked(ControlTypes c) { return (lockMask & (ulong)c) != 0; }
+    public static void ClearControlLocks() { locks.Clear(); }
 }
 
 public static class TimeWarp

@@ -80,8 +80,6 @@ namespace Seamless.Tests
                 Directory.CreateDirectory(dir);
                 Face(dir, "Orbitron-Bold");
                 Face(dir, "Orbitron-Medium");
-                // A failure to load stops further tries for the session; a new session tries again.
-                typeof(Fonts).GetField("failed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
                 host.Run("scene=FLIGHT");
                 host.Wait(8);
                 Assert.Contains("[Seamless] font Orbitron-Bold: 1 glyphs, atlas 4x2", host.Log);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -49,6 +50,10 @@ namespace Seamless.Tests
                 Directory.CreateDirectory(Path.Combine(root, "GameData/Seamless"));
                 File.WriteAllText(Path.Combine(root, "GameData/Seamless/settings.cfg"), "SEAMLESS\n{\n" + settings + "\n}\n");
             }
+            // A new game folder is a new game process: the plug-in's per-process caches start empty.
+            const BindingFlags stat = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(LoadTimes).GetField("data", stat).SetValue(null, null);
+            typeof(Fonts).GetField("failed", stat).SetValue(null, false);
             var host = new Seamless.Example.Host(root);
             host.Start();
             return host;
