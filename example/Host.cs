@@ -21,6 +21,7 @@ namespace Seamless.Example
         private readonly List<Type> addons = new List<Type>();
         private readonly List<Type> vesselModules = new List<Type>();
         private readonly HashSet<Type> startedOnce = new HashSet<Type>();
+        private readonly List<string> installed = new List<string>();
 
         public Host(string gameDir)
         {
@@ -66,10 +67,13 @@ namespace Seamless.Example
 
         private void OnLog(string message, string stack, LogType type) { Log.Add(message); }
 
+        /// <summary>Puts another add-on into GameData before the game starts (a stand-in's assembly name).</summary>
+        public void Install(string addOn) { installed.Add(addOn); }
+
         // The game loads every assembly in GameData, Harmony first, then starts the add-ons.
         private void LoadAddons()
         {
-            var assemblies = new[] { Assembly.Load("0Harmony"), Assembly.Load("Seamless") };
+            var assemblies = new[] { "0Harmony", "Seamless" }.Concat(installed).Select(Assembly.Load).ToArray();
             foreach (Type t in assemblies.SelectMany(a => a.GetTypes()))
             {
                 if (t.GetCustomAttribute<KSPAddon>() != null) addons.Add(t);

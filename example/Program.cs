@@ -14,8 +14,12 @@ namespace Seamless.Example
             }
             using (var host = new Host(args[0]))
             {
+                // addon=<name> installs an add-on before the game starts.
+                int i = 1;
+                for (; i < args.Length && args[i].StartsWith("addon=", StringComparison.Ordinal); i++)
+                    host.Install(args[i].Substring(6));
                 host.Start();
-                for (int i = 1; i < args.Length; i++) host.Run(args[i]);
+                for (; i < args.Length; i++) host.Run(args[i]);
             }
             return 0;
         }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for Unity's player loop, written for this plug-in: one call to Step is one frame at a
- * fixed step. It advances Time, finishes a requested scene load, calls Start, Update and
- * LateUpdate on the live behaviours by name as Unity does, resumes coroutines after Update and
+ * fixed step. It advances Time, finishes a requested scene load, calls Start, FixedUpdate (one
+ * physics step a frame), Update and LateUpdate on the live behaviours by name as Unity does, resumes coroutines after Update and
  * at the end of the frame, lets each enabled camera "render" (Camera.onPreCull; nothing is
  * drawn), and ends the frame's key presses. Also the plain engine state the game reads: Time,
  * Screen, Application, Debug and Input.
@@ -34,6 +34,7 @@ namespace UnityEngine
             SceneManagement.SceneManager.FinishPendingLoad();
             foreach (MonoBehaviour mb in Running())
                 if (!started.Contains(mb)) { started.Add(mb); Send(mb, "Start"); }
+            foreach (MonoBehaviour mb in Running()) Send(mb, "FixedUpdate");
             foreach (MonoBehaviour mb in Running()) Send(mb, "Update");
             Resume(false);
             foreach (MonoBehaviour mb in Running()) Send(mb, "LateUpdate");

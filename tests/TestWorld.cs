@@ -35,6 +35,18 @@ namespace Seamless.Tests
         // by the example's host.
         public static Seamless.Example.Host Game(int activeVessel, string settings = null)
         {
+            string root = CopyGame(activeVessel, settings);
+            // A new game folder is a new game process: the plug-in's per-process caches start empty.
+            const BindingFlags stat = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(LoadTimes).GetField("data", stat).SetValue(null, null);
+            typeof(Fonts).GetField("failed", stat).SetValue(null, false);
+            var host = new Seamless.Example.Host(root);
+            host.Start();
+            return host;
+        }
+
+        public static string CopyGame(int activeVessel, string settings = null)
+        {
             string root = Path.Combine(Path.GetTempPath(), "seamless-game-" + Guid.NewGuid().ToString("N"));
             string from = Path.Combine(AppContext.BaseDirectory, "../../../../example/game");
             foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
@@ -50,13 +62,7 @@ namespace Seamless.Tests
                 Directory.CreateDirectory(Path.Combine(root, "GameData/Seamless"));
                 File.WriteAllText(Path.Combine(root, "GameData/Seamless/settings.cfg"), "SEAMLESS\n{\n" + settings + "\n}\n");
             }
-            // A new game folder is a new game process: the plug-in's per-process caches start empty.
-            const BindingFlags stat = BindingFlags.NonPublic | BindingFlags.Static;
-            typeof(LoadTimes).GetField("data", stat).SetValue(null, null);
-            typeof(Fonts).GetField("failed", stat).SetValue(null, false);
-            var host = new Seamless.Example.Host(root);
-            host.Start();
-            return host;
+            return root;
         }
 
         public static CelestialBody Body(string name, double radius, double mu, CelestialBody parent, double sma)
