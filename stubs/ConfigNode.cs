@@ -19,9 +19,6 @@ public class ConfigNode
     public ConfigNode() : this("root") { }
     public ConfigNode(string name) { this.name = name; }
 
-    public int CountValues { get { return values.Count; } }
-    public int CountNodes { get { return nodes.Count; } }
-
     public string GetValue(string key)
     {
         foreach (var kv in values) if (kv.Key == key) return kv.Value;

@@ -102,12 +102,9 @@ public static class InputLockManager
 {
     private static readonly Dictionary<string, ControlTypes> locks = new Dictionary<string, ControlTypes>();
 
-    public static ulong lockMask { get { return locks.Values.Aggregate(0UL, (m, l) => m | (ulong)l); } }
-
     public static ControlTypes SetControlLock(ControlTypes locked, string lockID) { locks[lockID] = locked; return locked; }
     public static void RemoveControlLock(string lockID) { locks.Remove(lockID); }
     public static ControlTypes GetControlLock(string lockID) { return locks.TryGetValue(lockID, out ControlTypes c) ? c : ControlTypes.None; }
-    public static bool IsLocked(ControlTypes c) { return (lockMask & (ulong)c) != 0; }
     public static void ClearControlLocks() { locks.Clear(); }
 }
 

@@ -171,7 +171,6 @@ public static class KSCPauseMenu
 
 public class AlarmTypeBase
 {
-    public uint Id;
     public uint vesselId;
     public double ut;
     public string title;

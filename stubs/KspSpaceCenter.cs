@@ -194,8 +194,6 @@ public class SurfaceObject : MonoBehaviour
     private Transform[] children = new Transform[0];
     private Transform trf;
 
-    public void Remember(Transform[] taken) { children = taken; trf = transform; }
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ReturnToParent()
     {

@@ -461,7 +461,6 @@ public class Vessel : MonoBehaviour
     }
 
     public Vector3d CoMD { get { return GetWorldPos3D(); } }
-    public Vector3 CoM { get { return GetWorldPos3D(); } }
     public double altitude { get { return mainBody != null ? mainBody.GetAltitude(GetWorldPos3D()) : 0; } }
 
     public List<T> FindPartModulesImplementing<T>() where T : class

@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public Object() { name = ""; Live.Add(this); }
 
-        public int GetInstanceID() { return id; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
         public override bool Equals(object other) { return ReferenceEquals(this, other) || other == null && destroyed; }
         public override int GetHashCode() { return id; }
@@ -45,7 +44,6 @@ namespace UnityEngine
 
         public static void Destroy(Object o) { if (!Dead(o)) o.DestroyNow(); }
         public static void Destroy(Object o, float delay) { Destroy(o); }
-        public static void DestroyImmediate(Object o) { Destroy(o); }
 
         internal virtual void DestroyNow() { destroyed = true; Live.Remove(this); }
 
@@ -244,10 +242,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return EngineLoop.Start(this, routine); }
-        public void StopCoroutine(Coroutine routine) { EngineLoop.Stop(routine); }
-        public void StopAllCoroutines() { EngineLoop.StopAll(this); }
-
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class Transform : Component, IEnumerable
@@ -260,8 +254,6 @@ namespace UnityEngine
 
         public Transform parent { get { return parentT; } set { SetParent(value, true); } }
         public Transform root { get { return parentT == null ? this : parentT.root; } }
-        public int childCount { get { return Children.Count; } }
-        public Transform GetChild(int i) { return Children[i]; }
         public IEnumerator GetEnumerator() { return Children.ToList().GetEnumerator(); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
@@ -313,10 +305,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp) { rotation = Quaternion.LookRotation(worldPosition - position, worldUp); }
 
         public Transform Find(string n)
         {

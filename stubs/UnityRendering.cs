@@ -1,7 +1,8 @@
 /*
  * Stand-in for Unity's cameras, textures and materials, written for this plug-in. Nothing is
- * drawn: a camera "renders" by raising Camera.onPreCull once a frame, textures keep their
- * pixels in memory, and a render texture reads back as black. Camera projection is real maths.
+ * drawn (a renderer is not rebuilt): a camera "renders" by raising Camera.onPreCull once a frame,
+ * textures keep their pixels in memory, and a render texture reads back as black. Camera
+ * projection is real maths.
  */
 using System;
 using System.Collections.Generic;
@@ -31,7 +32,6 @@ namespace UnityEngine
         public float nearClipPlane = 0.3f, farClipPlane = 1000f;
         public bool allowHDR = true, allowMSAA = true, useOcclusionCulling = true;
         public Color backgroundColor;
-        public RenderTexture targetTexture;
 
         public float aspect { get { return Screen.width / (float)Math.Max(1, Screen.height); } }
 
@@ -67,15 +67,11 @@ namespace UnityEngine
             return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z);
         }
 
-        /// <summary>The frame's rendering: each enabled camera in depth order, its command buffers run.</summary>
+        /// <summary>The frame's rendering: each enabled camera in depth order is about to cull.</summary>
         internal static void RenderAll()
         {
             foreach (Camera c in FindObjectsOfType<Camera>().Where(c => c.enabled).OrderBy(c => c.depth))
-            {
                 onPreCull?.Invoke(c);
-                foreach (var list in c.buffers.Values)
-                    foreach (var b in list.ToList()) b.Execute();
-            }
         }
     }
 
@@ -124,13 +120,11 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active;
-        private bool created;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
 
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
-        public bool IsCreated() { return created; }
+        public bool Create() { return true; }
+        public void Release() { }
     }
 
     public class Shader : Object { }
@@ -159,10 +153,7 @@ namespace UnityEngine
         public void SetFloat(string n, float v) { floats[n] = v; }
         public float GetFloat(string n) { return floats.TryGetValue(n, out float v) ? v : 0f; }
         public void SetTexture(string n, Texture t) { textures[n] = t; }
-        public Texture GetTexture(string n) { return textures.TryGetValue(n, out Texture t) ? t : null; }
-        public void EnableKeyword(string k) { keywords.Add(k); }
         public void DisableKeyword(string k) { keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) { return keywords.Contains(k); }
     }
 
     public class Sprite : Object
@@ -183,15 +174,12 @@ namespace UnityEngine.Rendering
     public enum CameraEvent { BeforeForwardAlpha = 6, AfterForwardAlpha = 7, AfterEverything = 20 }
     public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2 }
 
+    /// <summary>Rendering commands a camera runs; nothing is drawn here, so they have no effect.</summary>
     public class CommandBuffer
     {
-        private readonly List<RenderTexture> blits = new List<RenderTexture>();
         public string name { get; set; }
 
-        public void Blit(BuiltinRenderTextureType source, RenderTexture dest) { blits.Add(dest); }
-        public void Release() { blits.Clear(); }
-
-        // The camera's buffer runs: nothing was drawn, so each target keeps its (black) content.
-        internal void Execute() { }
+        public void Blit(BuiltinRenderTextureType source, RenderTexture dest) { }
+        public void Release() { }
     }
 }

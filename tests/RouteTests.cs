@@ -60,6 +60,7 @@ namespace Seamless.Tests
                 Play(host, "scene=FLIGHT", "~3", "switch=Kerbal X", "~20");
                 Has(host, "switching to Kerbal X with a scene reload: it is on or near the ground");
                 Has(host, "arriving on Kerbal X;");
+                Has(host, "zoom in paced:");
                 Assert.Equal("Kerbal X", FlightGlobals.ActiveVessel.vesselName);
                 Play(host, "switch=Burning Lander", "~10");
                 Has(host, "in-place switch to Burning Lander (no scene reload)");

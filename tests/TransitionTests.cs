@@ -20,8 +20,14 @@ namespace Seamless.Tests
             {
                 Assert.Contains("[Seamless] loading-screen transitions ready", host.Log);
                 Settle(host, "scene=FLIGHT", 3);
-                Settle(host, "scene=SPACECENTER", 25);
+                // The game's sound fades out while the transition holds it, past the game's own
+                // volume normalizer, and comes back afterwards.
+                Settle(host, "scene=SPACECENTER", 1);
+                Assert.Equal(0f, AudioListener.volume);
+                host.Wait(24);
+                Assert.Equal(GameSettings.MASTER_VOLUME, AudioListener.volume);
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] to the Kerbal Space Center: Kerbal X is 0 km from it - flying to an aerial view"));
+                Assert.Contains(host.Log, l => l.StartsWith("[Seamless] zoom down paced:"));
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] frozen; card: title 'Kerbal Space Center'") && l.Contains("details 'Kerbin..."));
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] arriving at the Space Center from"));
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] transition done"));
