@@ -609,10 +609,9 @@ public class PQS : MonoBehaviour
     public void DeactivateSphere() { isActive = false; }
     public void SetTarget(Transform t) { target = t; }
 
-    /// <summary>The body's transform module runs before each terrain update while the sphere is on.</summary>
+    /// <summary>The body's transform module runs before each terrain update.</summary>
     protected virtual void Update()
     {
-        if (!isActive) return;
         foreach (PQSMod_CelestialBodyTransform m in GetComponentsInChildren<PQSMod_CelestialBodyTransform>()) m.OnPreUpdate();
     }
 }
@@ -622,13 +621,21 @@ public class PQSMod : MonoBehaviour
     public PQS sphere;
 }
 
+/// <summary>Switches its body's terrain off while the camera is above deactivateAltitude, on below it.</summary>
 public class PQSMod_CelestialBodyTransform : PQSMod
 {
     public double deactivateAltitude;
-    public int preUpdates;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void OnPreUpdate() { preUpdates++; }
+    public void OnPreUpdate()
+    {
+        Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
+        CelestialBody body = GetComponentInParent<CelestialBody>();
+        if (cam == null || body == null) return;
+        double alt = ((Vector3d)cam.transform.position - body.position).magnitude - body.Radius;
+        if (alt > deactivateAltitude && sphere.isActive) sphere.DeactivateSphere();
+        else if (alt < deactivateAltitude && !sphere.isActive) sphere.ActivateSphere();
+    }
 }
 
 public static class Planetarium

@@ -48,6 +48,8 @@ namespace Seamless.Tests
                 Settle(host, "scene=SPACECENTER", 25);
                 Assert.Contains("[Seamless] to the Kerbal Space Center: flying to Kerbin", host.Log);
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] frozen; card: title 'Kerbin'") && l.Contains("details 'Kerbal Space Center..."));
+                // Arriving from high up, the planet's terrain is held off against the game's own switch.
+                Assert.Contains(host.Log, l => l.StartsWith("[Seamless] terrain back on (KSP's own terrain update was held off for"));
                 Assert.Contains(host.Log, l => l.StartsWith("[Seamless] transition done"));
             }
             using (var host = TestWorld.Game(1, "spaceCenterTransition = false"))

@@ -38,6 +38,7 @@ namespace QuickStart
         private void Update() { SkippingScreen(); }
 
         // QuickStart's notice of where it is going, shown while its run lasts.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SkippingScreen()
         {
             bool show = QSettings.Instance.Enabled && !QLoading.Ended;
@@ -89,6 +90,7 @@ namespace QuickStart
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class QFlight : MonoBehaviour
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
             if (QLoading.Ended || FlightGlobals.ActiveVessel == null) return;
