@@ -114,7 +114,7 @@ namespace Seamless.Example
             Origin(System.KscAbsolute() + System.Kerbin.GetSurfaceNVector(SolarSystem.KscLatitude, SolarSystem.KscLongitude) * 200000.0);
             bool sph = EditorDriver.editorFacility == EditorFacility.SPH;
             var logic = new GameObject("EditorLogic").AddComponent<EditorLogic>();
-            logic.ship = new ShipConstruct { shipName = EditorShip ?? "Untitled Space Craft" };
+            logic.ship = new ShipConstruct { shipName = "Untitled Space Craft" };
             var bounds = new GameObject("EditorBounds").AddComponent<EditorBounds>();
             bounds.constructionBounds = new Bounds(new Vector3(0, 30, 0), new Vector3(60, 60, 60));
             // Four walls and a roof, with a door 40 m wide and 50 m high in the east wall.
@@ -151,9 +151,6 @@ namespace Seamless.Example
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, size) };
             go.AddComponent<MeshRenderer>();
         }
-
-        /// <summary>The name of the craft open in the editor.</summary>
-        public string EditorShip;
 
         // The main menu: its camera looking at the planet scene, lit by a sun, and its buttons.
         private void BuildMainMenu()

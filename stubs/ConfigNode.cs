@@ -42,7 +42,6 @@ public class ConfigNode
 
     public ConfigNode GetNode(string nodeName) { return nodes.FirstOrDefault(n => n.name == nodeName); }
     public ConfigNode[] GetNodes(string nodeName) { return nodes.Where(n => n.name == nodeName).ToArray(); }
-    public ConfigNode[] GetNodes() { return nodes.ToArray(); }
     public bool HasNode(string nodeName) { return nodes.Any(n => n.name == nodeName); }
 
     public ConfigNode AddNode(string nodeName) { var n = new ConfigNode(nodeName); nodes.Add(n); return n; }

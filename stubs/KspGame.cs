@@ -141,32 +141,29 @@ public static class GamePersistence
         ConfigNode game = root != null ? root.GetNode("GAME") : null;
         return game != null ? new Game(game) : null;
     }
+
+    /// <summary>Loads a save of the current folder and plays it.</summary>
+    internal static void Resume(string filename)
+    {
+        Game g = LoadGame(filename, HighLogic.SaveFolder);
+        if (g == null) return;
+        HighLogic.CurrentGame = g;
+        g.Start();
+    }
 }
 
 /// <summary>The quickload: the folder's quicksave, or another of its saves, loaded and started.</summary>
 public static class QuickSaveLoad
 {
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void quickLoad(string filename)
-    {
-        Game g = GamePersistence.LoadGame(filename, HighLogic.SaveFolder);
-        if (g == null) return;
-        HighLogic.CurrentGame = g;
-        g.Start();
-    }
+    public static void quickLoad(string filename) { GamePersistence.Resume(filename); }
 }
 
 /// <summary>The Space Center's pause menu, whose load dialog ends by loading the chosen save.</summary>
 public static class KSCPauseMenu
 {
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void onPipelineFinished(string saveName)
-    {
-        Game g = GamePersistence.LoadGame(saveName, HighLogic.SaveFolder);
-        if (g == null) return;
-        HighLogic.CurrentGame = g;
-        g.Start();
-    }
+    public static void onPipelineFinished(string saveName) { GamePersistence.Resume(saveName); }
 }
 
 public class AlarmTypeBase

@@ -446,8 +446,6 @@ public class Vessel : MonoBehaviour
 
     public Orbit orbit { get { return orbitDriver != null ? orbitDriver.orbit : null; } }
     public CelestialBody mainBody { get { return orbit != null ? orbit.referenceBody : null; } }
-    public bool Landed { get { return situation == Situations.LANDED || situation == Situations.PRELAUNCH; } }
-    public bool Splashed { get { return situation == Situations.SPLASHED; } }
     public bool LandedOrSplashed { get { return situation == Situations.LANDED || situation == Situations.SPLASHED || situation == Situations.PRELAUNCH; } }
     public double missionTime { get { return Planetarium.GetUniversalTime() - launchTime; } }
 

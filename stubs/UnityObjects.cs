@@ -70,24 +70,11 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
 
-        public static Object FindObjectOfType(Type type)
-        {
-            return Live.FirstOrDefault(o => !o.destroyed && type.IsInstanceOfType(o) && Active(o));
-        }
-
         private static bool Active(Object o)
         {
             if (o is Component c) return c.gameObject.activeInHierarchy;
             if (o is GameObject g) return g.activeInHierarchy;
             return false;
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject g) return (T)(Object)g.Clone(null);
-            T copy = (T)Activator.CreateInstance(original.GetType());
-            copy.name = original.name + "(Clone)";
-            return copy;
         }
     }
 
@@ -149,7 +136,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault(); }
         public Component GetComponent(Type type) { return components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c)); }
-        public T[] GetComponents<T>() { return components.Where(c => !c.destroyed).OfType<T>().ToArray(); }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -168,16 +154,6 @@ namespace UnityEngine
             if (!includeInactive && !g.activeInHierarchy) return;
             into.AddRange(g.components.Where(c => !c.destroyed).OfType<T>());
             foreach (Transform child in g.transform.Children) Collect(child.gameObject, includeInactive, into);
-        }
-
-        internal GameObject Clone(Transform parent)
-        {
-            var copy = new GameObject(name + "(Clone)");
-            copy.transform.SetParent(parent, false);
-            copy.transform.localPosition = transform.localPosition;
-            copy.transform.localRotation = transform.localRotation;
-            copy.layer = layer;
-            return copy;
         }
 
         internal override void DestroyNow()
@@ -199,7 +175,6 @@ namespace UnityEngine
         public string tag { get { return go.tag; } set { go.tag = value; } }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return go.GetComponentInChildren<T>(includeInactive); }
         public Component GetComponent(string typeName) { return go.Components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == typeName); }
 
