@@ -210,11 +210,11 @@ namespace Seamless
 
         // Hand the next scene-load coroutine our preloaded scene in place of the game's.
         // When TakeOver returns null the game builds its own coroutine as usual.
-        private static bool BufferedLoadPrefix(int sceneToBeLoaded, ref IEnumerator __result)
+        private static bool BufferedLoadPrefix(int sceneToLoad, ref IEnumerator __result)
         {
             IEnumerator takeOver;
             // An exception is treated like a null result: the game's own coroutine is used.
-            try { takeOver = ScenePreload.TakeOver(sceneToBeLoaded); }
+            try { takeOver = ScenePreload.TakeOver(sceneToLoad); }
             catch (Exception e) { Log.Warn("preloaded scene not used: " + e); takeOver = null; }
             if (takeOver == null)
                 return true;

@@ -352,10 +352,10 @@ namespace Seamless
         /// load. Null, or an exception (logged), runs the original bufferedLoad. Otherwise its
         /// enumerator is returned to the caller in place of the game's.
         /// </summary>
-        static bool BufferedLoadPrefix(int sceneToBeLoaded, ref IEnumerator __result)
+        static bool BufferedLoadPrefix(int sceneToLoad, ref IEnumerator __result)
         {
             IEnumerator body;
-            try { body = ScenePreload.TakeOver(sceneToBeLoaded); }
+            try { body = ScenePreload.TakeOver(sceneToLoad); }
             catch (Exception e) { Log.Warn("preloaded scene not used: " + e); body = null; }
             if (body == null) return true;
             __result = body;

@@ -91,6 +91,7 @@ namespace Seamless
 
         public void Destroy()
         {
+            if (markerImg != null) Object.Destroy(markerImg.sprite);
             if (root != null) Object.Destroy(root);
             if (layer != null) layer.Destroy();
             if (ringTex != null) Object.Destroy(ringTex);

@@ -108,8 +108,9 @@ namespace Seamless
 
         public void Destroy()
         {
-            // Destroying the root removes every child object, but the textures are separate assets
-            // and the layer is released on its own.
+            // Destroying the root removes every child object, but the ring sprite and the textures
+            // are separate assets and the layer is released on its own.
+            if (markerImg != null) UnityEngine.Object.Destroy(markerImg.sprite);
             if (root != null) UnityEngine.Object.Destroy(root);
             if (layer != null) layer.Destroy();
             if (ringTex != null) UnityEngine.Object.Destroy(ringTex);

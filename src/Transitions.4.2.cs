@@ -199,7 +199,7 @@ namespace Seamless
                     staticDepart ? "hold" : "flight", naturalFlight);
             }
             // whatever load is left once the flight is paid for
-            double cardExpBase = Math.Max(0, expTotal - flightAt) + expRead;
+            double cardExpBase = Math.Max(0, expTotal - flightAt / toSpeed) + expRead;
             // The card is left out only when little load remains after the flight. It is never
             // left out for a static hold, a save-load, or a switch into flight.
             cardSkipped = S.cardSkipSeconds > 0 && cardExpBase <= S.cardSkipSeconds

@@ -393,7 +393,7 @@ namespace Seamless
             else change = string.Format(cf, "{0} kept at {1:F1} s",
                 staticDepart ? "hold" : "flight", f0);
             // In that example the card is expected for max(0, 6 - 5) + 2 = 3 s.
-            double remaining = Math.Max(0, read - fNew) + afterRead;
+            double remaining = Math.Max(0, read - fNew / speed) + afterRead;
             // The card is left out only when the skip threshold is positive, the expected wait is
             // within it, and the departure is not static, not a save-load and not bound for
             // flight.

@@ -555,7 +555,8 @@ namespace Seamless
                 kscWarmDoneAt = t;
                 Milestone(t > S.settleMaxSeconds * Speed() ? "Space Center view still busy, going on" : "Space Center view built");
             }
-            if (kscWarmDoneAt >= 0 && kscSettledAt < 0)
+            if (kscWarmDoneAt >= 0 && kscSettledAt < 0
+                && (Settled() || t > kscWarmDoneAt + S.settleMaxSeconds * Speed() || !S.liveLoading))
             {
                 kscSettledAt = t;
                 Milestone((t > kscWarmDoneAt + S.settleMaxSeconds * Speed()

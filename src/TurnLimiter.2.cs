@@ -115,16 +115,18 @@ namespace Seamless
                 frameRotSet = true;
             }
             Vector3 needed = AngVel(prevTarget, target, dt);
+            // A repeat or frozen step may have moved the target away from the held rotation.
+            bool caughtUp = Quaternion.Angle(cur, prevTarget) < 0.02f;
             prevTarget = target;
             if (!engaged)
             {
-                // Follow the target exactly while it turns within the rate limit and its
-                // turn changes within the acceleration limit.
+                // Follow the target exactly while no gap is held, it turns within the rate limit
+                // and its turn changes within the acceleration limit.
                 bool slow = needed.magnitude <= MaxRate * 1.05;
                 // The slack is twice one frame's acceleration plus 0.05 rad/s. MaxAccel 1 at 60
                 // fps allows about 0.083.
                 bool gentle = (needed - omega).magnitude <= MaxAccel * dt * 2.0 + 0.05;
-                if (slow && gentle)
+                if (caughtUp && slow && gentle)
                 {
                     cur = target;
                     omega = needed;

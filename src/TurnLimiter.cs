@@ -2,8 +2,8 @@
  * Rate-limits the camera's facing, one step per frame. Step takes the wanted facing each frame.
  * The first call after Reset, or after MaxRate was zero, adopts the target. Later calls in the
  * same frame only record the newest target. Each new frame either passes the target through while
- * its own turn stays within the limits, or engages and slews the held facing toward it. Gap,
- * Settled and Engaged read the same held state, so they describe the last Step.
+ * no gap is held and its own turn stays within the limits, or engages and slews the held facing
+ * toward it. Gap, Settled and Engaged read the same held state, so they describe the last Step.
  */
 using UnityEngine;
 
@@ -116,16 +116,18 @@ namespace Seamless
             }
 
             Vector3 goal = AngVel(prevTarget, target, dt);   // the target's own turn
+            // A repeat or frozen step may have moved the target away from the held facing.
+            bool gapClear = Quaternion.Angle(cur, prevTarget) < 0.02f;
             prevTarget = target;
             if (!engaged)
             {
-                // While not engaged, the target passes through if its rate is within 5% of MaxRate
-                // and it differs from the held rate by at most twice the step's acceleration plus
-                // 0.05 rad/s. For example, with MaxRate 1, MaxAccel 2 and dt 0.02, a goal of 1.04
-                // with omega 1 passes (0.04 ≤ 0.13).
+                // While not engaged, the target passes through if no gap is held, its rate is within
+                // 5% of MaxRate and it differs from the held rate by at most twice the step's
+                // acceleration plus 0.05 rad/s. For example, with MaxRate 1, MaxAccel 2 and dt 0.02,
+                // a goal of 1.04 with omega 1 passes (0.04 ≤ 0.13).
                 bool vClear = goal.magnitude <= MaxRate * 1.05;
                 bool aClear = (goal - omega).magnitude <= MaxAccel * dt * 2.0 + 0.05;
-                if (vClear && aClear) { cur = target; omega = goal; return cur; }
+                if (gapClear && vClear && aClear) { cur = target; omega = goal; return cur; }
                 engaged = true;
             }
             // Hand velocity v: the goal's own rate up to the cap, plus a demand that

@@ -70,7 +70,7 @@ public class HighLogic : MonoBehaviour
 
     /// <summary>Shows the loading buffer for a frame, then loads the scene.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static IEnumerator bufferedLoad(int sceneToBeLoaded, bool viaBuffer)
+    public static IEnumerator bufferedLoad(int sceneToLoad, bool viaBuffer)
     {
         if (viaBuffer)
         {
@@ -78,7 +78,7 @@ public class HighLogic : MonoBehaviour
             yield return null;
             yield return null;
         }
-        SceneManager.LoadScene(sceneToBeLoaded);
+        SceneManager.LoadScene(sceneToLoad);
     }
 }
 

@@ -68,6 +68,26 @@ namespace Seamless.Tests
             }
         }
 
+        [Fact]
+        public void TurnLimiterHoldsBackATargetThatMovedOnARepeatOrFrozenStep()
+        {
+            var turn = new TurnLimiter { MaxRate = 1, MaxAccel = 2 };
+            Quaternion jump = Quaternion.Euler(0, 90, 0);
+            Time.unscaledDeltaTime = 0.02f;
+            foreach (double frozenSpeed in new[] { 1.0, 0.0 })
+            {
+                turn.Reset();
+                Time.frameCount++;
+                turn.Step(Quaternion.identity, 1);
+                // A second step in the same frame, or a step at zero speed, only records the target.
+                if (frozenSpeed > 0) Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, turn.Step(jump, 1)), 3);
+                else { Time.frameCount++; Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, turn.Step(jump, 0)), 3); }
+                Time.frameCount++;
+                Assert.True(Quaternion.Angle(turn.Step(jump, 1), jump) > 80f);
+                Assert.True(turn.Engaged);
+            }
+        }
+
         private static ArrivalTracker Tracker(Orbit o, Vessel.Situations situation)
         {
             Vessel v = TestWorld.Vessel("probe", o, situation);
