@@ -31,10 +31,10 @@ namespace Seamless
                 if (S.launchDoorSeconds <= 0f) return false;
 
                 EditorCamera editorCamera = EditorCamera.Instance;
-                Camera cam = (UnityEngine.Object)editorCamera != null ? editorCamera.cam : null;
+                Camera cam = editorCamera != null ? editorCamera.cam : null;
                 // Falls back to Camera.main when the editor camera or its cam is absent.
-                if ((UnityEngine.Object)cam == null) cam = Camera.main;
-                if ((UnityEngine.Object)cam == null)
+                if (cam == null) cam = Camera.main;
+                if (cam == null)
                 {
                     Log.Info("door look: no editor camera");
                     return false;
@@ -43,7 +43,7 @@ namespace Seamless
                 EditorBounds editorBounds = EditorBounds.Instance;
                 // Without EditorBounds, a 60 m cube around the world origin stands in for the
                 // build space.
-                Bounds build = (UnityEngine.Object)editorBounds != null
+                Bounds build = editorBounds != null
                     ? editorBounds.constructionBounds
                     : new Bounds(Vector3.zero, new Vector3(60f, 60f, 60f));
                 Vector3 centre = build.center;
@@ -75,7 +75,7 @@ namespace Seamless
                         // scanning them all.
                         foreach (RaycastHit hit in Physics.RaycastAll(origin, dir, 600f, -1, QueryTriggerInteraction.Ignore))
                         {
-                            if ((UnityEngine.Object)hit.collider != null && !IsPart(hit.collider) && hit.distance < nearest)
+                            if (hit.collider != null && !IsPart(hit.collider) && hit.distance < nearest)
                                 nearest = hit.distance;
                         }
                         // hits counts struck rays out of 5 * 72 = 360; fewer than 72 is treated
@@ -233,7 +233,7 @@ namespace Seamless
                     {
                         foreach (RaycastHit hit in Physics.RaycastAll(doorFromPos, path.normalized, pathLength - 1f, -1, QueryTriggerInteraction.Ignore))
                         {
-                            if ((UnityEngine.Object)hit.collider == null || IsPart(hit.collider)) continue;
+                            if (hit.collider == null || IsPart(hit.collider)) continue;
                             doorToPos = doorFromPos + path.normalized * Math.Max(1f, Math.Min(pathLength, hit.distance - 1f));
                             Log.Info(string.Format(CultureInfo.InvariantCulture, "door look: stopped at '{0}' ({1:F1} m in)",
                                 hit.collider.gameObject.name, (doorToPos - doorFromPos).magnitude));
@@ -293,7 +293,7 @@ namespace Seamless
                 List<Behaviour> drivers = new List<Behaviour>();
                 foreach (Behaviour driver in new Behaviour[] { UnityEngine.Object.FindObjectOfType<VABCamera>(), UnityEngine.Object.FindObjectOfType<SPHCamera>() })
                 {
-                    if ((UnityEngine.Object)driver != null && driver.enabled)
+                    if (driver != null && driver.enabled)
                     {
                         driver.enabled = false;
                         drivers.Add(driver);
@@ -321,7 +321,7 @@ namespace Seamless
             baseCarry = false;
             try
             {
-                if ((UnityEngine.Object)home == null) return;
+                if (home == null) return;
 
                 Vector3d position;
                 Quaternion rotation;
@@ -331,8 +331,8 @@ namespace Seamless
                 if (HighLogic.LoadedScene == GameScenes.TRACKSTATION)
                 {
                     PlanetariumCamera pc = PlanetariumCamera.fetch;
-                    Camera cam = (UnityEngine.Object)pc != null ? pc.GetComponent<Camera>() : null;
-                    if ((UnityEngine.Object)pc == null || (UnityEngine.Object)cam == null) return;
+                    Camera cam = pc != null ? pc.GetComponent<Camera>() : null;
+                    if (pc == null || cam == null) return;
                     position = ScaledSpace.ScaledToLocalSpace((Vector3d)pc.transform.position);
                     rotation = pc.transform.rotation;
                     fov = cam.fieldOfView;
@@ -340,13 +340,13 @@ namespace Seamless
                 else
                 {
                     FlightCamera fc = FlightCamera.fetch;
-                    if ((UnityEngine.Object)fc == null) return;
+                    if (fc == null) return;
                     position = (Vector3d)fc.transform.position;
                     rotation = fc.transform.rotation;
-                    Camera cam = (UnityEngine.Object)fc.mainCamera != null ? fc.mainCamera : Camera.main;
+                    Camera cam = fc.mainCamera != null ? fc.mainCamera : Camera.main;
                     // The field of view comes from mainCamera, then Camera.main, and finally from
                     // FlightCamera's own FieldOfView.
-                    fov = (UnityEngine.Object)cam != null ? cam.fieldOfView : fc.FieldOfView;
+                    fov = cam != null ? cam.fieldOfView : fc.FieldOfView;
                 }
 
                 // Stores the offset and rotation in the home body's rotating frame, so the view
@@ -374,7 +374,7 @@ namespace Seamless
             try
             {
                 CelestialBody home = FlightGlobals.GetHomeBody();
-                if ((UnityEngine.Object)home == null || (UnityEngine.Object)v == null || (UnityEngine.Object)v.mainBody != (UnityEngine.Object)home)
+                if (home == null || v == null || v.mainBody != home)
                     return false;
 
                 Quaternion bodyRot = BodyRotation(home);
@@ -439,8 +439,8 @@ namespace Seamless
                 {
                     // Ignores null, disabled, inactive and particle renderers, and anything
                     // belonging to a vessel part.
-                    if ((UnityEngine.Object)rend == null || !rend.enabled || !rend.gameObject.activeInHierarchy
-                        || rend is ParticleSystemRenderer || (UnityEngine.Object)rend.GetComponentInParent<Part>() != null)
+                    if (rend == null || !rend.enabled || !rend.gameObject.activeInHierarchy
+                        || rend is ParticleSystemRenderer || rend.GetComponentInParent<Part>() != null)
                         continue;
 
                     Bounds bounds = rend.bounds;
@@ -455,7 +455,7 @@ namespace Seamless
                     }
 
                     string name = rend.gameObject.name;
-                    string parent = (UnityEngine.Object)rend.transform.parent != null ? rend.transform.parent.name : "";
+                    string parent = rend.transform.parent != null ? rend.transform.parent.name : "";
                     // Joining the object name with its parent's name lets a pad or door be
                     // recognised from either one.
                     string key = (name + "/" + parent).ToLowerInvariant();
@@ -512,17 +512,17 @@ namespace Seamless
                 if (siteCount > 0)
                 {
                     lookAt = siteSum / siteCount;
-                    if ((UnityEngine.Object)pad != null)
+                    if (pad != null)
                     {
                         Bounds deck = pad.bounds;
                         // A found pad replaces the averaged centre with the top centre of its
                         // deck, which gives a point to frame.
                         lookAt = new Vector3(deck.center.x, deck.max.y, deck.center.z);
                         Diag(string.Format(CultureInfo.InvariantCulture, "door look: the pad '{0}/{1}' deck at {2}",
-                            (UnityEngine.Object)pad.transform.parent != null ? pad.transform.parent.name : "",
+                            pad.transform.parent != null ? pad.transform.parent.name : "",
                             pad.gameObject.name, lookAt));
                     }
-                    padFound = (UnityEngine.Object)pad != null;
+                    padFound = pad != null;
                     Vector3 toSite = lookAt - centre;
                     float siteHeading = Mathf.Atan2(toSite.x, toSite.z) * Mathf.Rad2Deg;
                     Log.Info(string.Format(CultureInfo.InvariantCulture,
@@ -533,7 +533,7 @@ namespace Seamless
                     return siteHeading < 0f ? siteHeading + 360f : siteHeading;
                 }
 
-                if ((UnityEngine.Object)door != null)
+                if (door != null)
                 {
                     Vector3 toDoor = door.bounds.center - centre;
                     float doorHeading = Mathf.Atan2(toDoor.x, toDoor.z) * Mathf.Rad2Deg;
@@ -593,7 +593,7 @@ namespace Seamless
         {
             try
             {
-                return (UnityEngine.Object)c.GetComponentInParent<Part>() != null;
+                return c.GetComponentInParent<Part>() != null;
             }
             catch
             {
@@ -606,7 +606,7 @@ namespace Seamless
         /// </summary>
         private void ApplyDoorLook()
         {
-            if ((UnityEngine.Object)doorCam == null) return;
+            if (doorCam == null) return;
 
             // k is the eased fraction of t over S.launchDoorSeconds, capped at 1, with the
             // duration floored at 0.1 s to avoid dividing by zero.
@@ -619,7 +619,7 @@ namespace Seamless
             // 0.5, the tangent is 0.5, which is about a 53 degree field of view.
             double tan = Math.Exp(Math.Log(doorFromTan) + (Math.Log(doorToTan) - Math.Log(doorFromTan)) * k);
             Camera cam = doorCam.GetComponent<Camera>();
-            if ((UnityEngine.Object)cam != null && tan > 0d)
+            if (cam != null && tan > 0d)
                 cam.fieldOfView = (float)(2d * Math.Atan(tan) * 180d / Math.PI);
         }
 
@@ -688,7 +688,7 @@ namespace Seamless
             string mode = ModeName(game);
             if (mode == null) return false;
             CelestialBody home = FlightGlobals.GetHomeBody();
-            if ((UnityEngine.Object)home == null) return false;
+            if (home == null) return false;
 
             string save = HighLogic.SaveFolder;
             // The save name falls back to the game title and then to a fixed name.
@@ -714,8 +714,8 @@ namespace Seamless
                     FlightCamera fc = FlightCamera.fetch;
                     // The pull-back from flight needs the vessel, its body, the flight camera's
                     // pivot and the scaled camera all present; otherwise the static fallback runs.
-                    if ((UnityEngine.Object)vessel != null && (UnityEngine.Object)vessel.mainBody != null && (UnityEngine.Object)fc != null
-                        && (UnityEngine.Object)fc.GetPivot() != null && (UnityEngine.Object)ScaledCamera.Instance != null)
+                    if (vessel != null && vessel.mainBody != null && fc != null
+                        && fc.GetPivot() != null && ScaledCamera.Instance != null)
                     {
                         travelBody = vessel.mainBody;
                         pullBack = true;
@@ -727,7 +727,7 @@ namespace Seamless
                 }
                 case GameScenes.SPACECENTER:
                 {
-                    if ((UnityEngine.Object)FlightCamera.fetch != null && (UnityEngine.Object)ScaledCamera.Instance != null)
+                    if (FlightCamera.fetch != null && ScaledCamera.Instance != null)
                     {
                         pullBack = true;
                         Log.Info("quitting to the main menu from the Space Center");
@@ -739,7 +739,7 @@ namespace Seamless
                 case GameScenes.TRACKSTATION:
                 {
                     PlanetariumCamera pc = PlanetariumCamera.fetch;
-                    if ((UnityEngine.Object)pc != null && (UnityEngine.Object)ScaledCamera.Instance != null)
+                    if (pc != null && ScaledCamera.Instance != null)
                     {
                         PlanetariumRig rig = new PlanetariumRig(S, pc);
                         // The start point is taken once, in local space. The liveness check stops
@@ -747,7 +747,7 @@ namespace Seamless
                         Vector3d start = ScaledSpace.ScaledToLocalSpace((Vector3d)pc.transform.position);
                         pullBack = true;
                         Log.Info("quitting to the main menu from the Tracking Station");
-                        BeginCommon(rig, () => start, () => (UnityEngine.Object)pc != null, NearestBody(start, home), 10d, false, GameScenes.MAINMENU, Kind.ToMainMenu);
+                        BeginCommon(rig, () => start, () => pc != null, NearestBody(start, home), 10d, false, GameScenes.MAINMENU, Kind.ToMainMenu);
                         return true;
                     }
                     break;
@@ -782,14 +782,14 @@ namespace Seamless
                 return false;
 
             CelestialBody home = FlightGlobals.GetHomeBody();
-            if ((UnityEngine.Object)home == null) return false;
+            if (home == null) return false;
 
             if (scene == GameScenes.TRACKSTATION)
             {
                 titleText = "Tracking Station";
                 detailText = ArrivalText.BodyName(home) + "\n" + SafeDate();
                 PlanetariumCamera pc = PlanetariumCamera.fetch;
-                if ((UnityEngine.Object)pc != null)
+                if (pc != null)
                     AimTrackingOpening(pc, KscSite(home) - home.position, "the Space Center");
             }
             else
