@@ -157,7 +157,7 @@ namespace Seamless
             // tan of half the configured field of view, converted from degrees; for example 60°
             // gives tan 30° ≈ 0.577. It becomes the middle pose's tanV.
             double tanH = Math.Tan(S.cameraFov * 0.5 * Math.PI / 180.0);
-            Vector3d body = travelSubject();
+            Vector3d subject = travelSubject();
             Vector3d center = departBody.position;
             // A star is kept 3 radii away. Any other body gets its radius plus 5% of it, with at
             // least 10 km added: a 600 km body gives 630 km, and a 100 km body gives 110 km.
@@ -169,7 +169,7 @@ namespace Seamless
             bool sameBody = travelBody == departBody;
 
             // plain pull-back: straight away from the subject, lifted a little along the start shot's up
-            Vector3d toSubject = (body - anchor).normalized;
+            Vector3d toSubject = (subject - anchor).normalized;
             Vector3d upHint = (Vector3d)(departStart.Rot * Vector3.up);
             // Removes the part of the start shot's up that lies along the view line, and falls
             // back to any perpendicular when the two are parallel.
@@ -187,9 +187,9 @@ namespace Seamless
             // body centre itself. The rise happens when the straight path would cut the safe
             // sphere, or when an in-scene switch starts close in, unless noRise is set.
             bool nearField = dStart < safeRadius;
-            double storyDist = (body - center).magnitude;
-            bool inPlane = !sameBody || storyDist > departBody.Radius * 1.01;
-            bool pathHides = inPlane && !SegmentClears(anchor + pullAway, body, center, safeRadius);
+            double subjectDist = (subject - center).magnitude;
+            bool inPlane = !sameBody || subjectDist > departBody.Radius * 1.01;
+            bool pathHides = inPlane && !SegmentClears(anchor + pullAway, subject, center, safeRadius);
             bool doRise = !noRise && (pathHides || (nearField && inSceneSwitch));
             riseRequired = doRise;
 
@@ -211,14 +211,14 @@ namespace Seamless
                 if (inPlane)
                 {
                     // swing the peak toward the destination, short of the point where the path clears the limb
-                    Vector3d toBody = (body - center).normalized;
+                    Vector3d toBody = (subject - center).normalized;
                     // The angle at the centre between the start direction and the destination.
                     double swept = Math.Acos(Math.Max(-1.0, Math.Min(1.0, Vector3d.Dot(dirA, toBody))));
                     // Each acos is the angle at which a tangent from that distance touches the
                     // safe sphere, so their sum is where the line from peak to destination just
                     // grazes it, less a 5° margin. A peak at 1.3 safe radii gives about 39.7°; a
                     // far destination adds nearly 90°.
-                    double crossing = Math.Acos(Math.Min(1.0, safeRadius / peakDist)) + Math.Acos(Math.Min(1.0, safeRadius / Math.Max(1.0, storyDist))) - (5.0 * Math.PI / 180.0);
+                    double crossing = Math.Acos(Math.Min(1.0, safeRadius / peakDist)) + Math.Acos(Math.Min(1.0, safeRadius / Math.Max(1.0, subjectDist))) - (5.0 * Math.PI / 180.0);
                     if (swept > crossing)
                     {
                         // When the two directions are parallel the cross product vanishes, so the
@@ -237,7 +237,7 @@ namespace Seamless
                 upHint = peakDir;
             }
 
-            Quaternion aim = ShotSolver.AimAnyRay(body - (anchor + pullAway), new Vector3d(0, 0, 1), upHint);
+            Quaternion aim = ShotSolver.AimAnyRay(subject - (anchor + pullAway), new Vector3d(0, 0, 1), upHint);
             departMid = new CamPose(pullAway, aim, tanH);
 
             // This is the same test as perSwitch above: the camera flies straight to the moving
@@ -247,9 +247,9 @@ namespace Seamless
                 PlanDirect(anchor + (doRise ? pullAway : departStart.Off));
 
             CamPose end = departTarget(anchor);
-            Vector3d trackedBody = TravelCenter();
-            double midDist = Math.Max(1.0, (anchor + pullAway - trackedBody).magnitude);
-            double endDist = Math.Max(1.0, (anchor + end.Off - trackedBody).magnitude);
+            Vector3d pivot = TravelCenter();
+            double midDist = Math.Max(1.0, (anchor + pullAway - pivot).magnitude);
+            double endDist = Math.Max(1.0, (anchor + end.Off - pivot).magnitude);
             // The zoom is the log of the ratio of the middle and end distances: 1000 km down to 10
             // km gives ln 100 ≈ 4.6, which adds about 1.6 s at 0.35 s per unit before the
             // departMaxSeconds cap.
@@ -260,7 +260,7 @@ namespace Seamless
                 turnSeconds = Math.Min(turnSeconds, 1.0);
             if (doRise)
                 turnSeconds += Math.Min(2.0, 0.2 * Math.Log(Math.Max(1.0, pullAway.magnitude / Math.Max(1.0, departStart.Off.magnitude))));
-            travelSeconds = Math.Min((double)S.departMaxSeconds, S.departSeconds + 0.35 * zoom);
+            travelSeconds = Math.Min(S.departMaxSeconds, S.departSeconds + 0.35 * zoom);
             RetimeFlight(anchor);
 
             // the rotation that makes the flight's first pose equal the start shot, eased out over the turn
@@ -465,7 +465,7 @@ namespace Seamless
             // Frame time is capped at 0.1 s so a hitch cannot jump the fade. Fading in takes 1 s:
             // at 60 fps the gain rises about 0.0167 each frame.
             float dt = Mathf.Min(Time.unscaledDeltaTime, 0.1f);
-            audioGain = Mathf.MoveTowards(audioGain, mute ? 0f : 1f, dt / (mute ? AudioFadeOutSeconds : 1f));
+            audioGain = Mathf.MoveTowards(audioGain, mute ? 0f : 1f, dt / (mute ? AudioFadeOutSeconds : AudioFadeInSeconds));
             float volume = GameSettings.MASTER_VOLUME * audioGain;
             // The listener volume is written only when it changes, and always relative to the
             // game's master volume.
@@ -494,7 +494,7 @@ namespace Seamless
         {
             // Each frame advances the flight by at most 1/30 s, scaled by Speed, so a long frame
             // does not skip part of the path.
-            return Math.Min((double)Time.unscaledDeltaTime, 1.0 / 30.0) * Speed();
+            return Math.Min(Time.unscaledDeltaTime, 1.0 / 30.0) * Speed();
         }
 
         private double Speed()
@@ -502,7 +502,7 @@ namespace Seamless
             if (S == null) return 1.0;
             // The time scale is floored at 0.25, so playback is at most 4 times faster; a scale of
             // 2 plays at half speed and the flight takes twice as long.
-            return 1.0 / Math.Max(0.25, (double)S.transitionTimeScale);
+            return 1.0 / Math.Max(0.25, S.transitionTimeScale);
         }
 
         private static void KeepLocked()
@@ -552,7 +552,7 @@ namespace Seamless
                     ApplyCurrent(true);
                     // The flight ends after its planned time once the turn has settled, or at the
                     // latest 1 s later; capture then finishes at the end of the frame.
-                    if (t >= turnSeconds + travelSeconds && (turn.Settled || t >= turnSeconds + travelSeconds + 1.0))
+                    if (t >= turnSeconds + travelSeconds && (turn.Settled || t >= turnSeconds + travelSeconds + TurnSettleMax))
                     {
                         if (kind == Kind.SaveLoad) CaptureMenuView();
                         phase = Phase.Capture;
@@ -652,7 +652,7 @@ namespace Seamless
             {
                 // The turn weight follows the configured turn time, with a 0.15 s smooth start
                 // expressed as a fraction of it: a 1.5 s turn gives a ramp of 0.1.
-                turnW = TurnEase(Math.Min(1.0, t / Math.Max(0.05, (double)S.departTurnSeconds)), 0.15 / Math.Max(0.15, (double)S.departTurnSeconds));
+                turnW = TurnEase(Math.Min(1.0, t / Math.Max(0.05, S.departTurnSeconds)), 0.15 / Math.Max(0.15, S.departTurnSeconds));
                 double u = FlightU(t);
                 // A direct flight never samples past its switch point.
                 if (directFlight) u = Math.Min(u, directSwitchU);

@@ -23,7 +23,7 @@ namespace Seamless
 		{
 			// The departure body's center, used at the end to keep the camera outside a sphere
 			// around it.
-			Vector3d b0 = departBody.position;
+			Vector3d bodyCenter = departBody.position;
 			CamPose to = departTarget(anchor);
 			Vector3d end = anchor + to.Off;
 			Vector3d center = TravelCenter();
@@ -58,10 +58,10 @@ namespace Seamless
 			// The keep-out radius never exceeds how far the mid pose stands from the body, nor the
 			// end pose when both ends share it. This way the leg's own end points are never pushed
 			// outward.
-			double ceiling = Math.Min(safeRadius, (anchor + departMid.Off - b0).magnitude);
+			double ceiling = Math.Min(safeRadius, (anchor + departMid.Off - bodyCenter).magnitude);
 			if (departBody == travelBody)
-				ceiling = Math.Min(ceiling, (end - b0).magnitude);
-			cam = OutsideSphere(cam, b0, ceiling);
+				ceiling = Math.Min(ceiling, (end - bodyCenter).magnitude);
+			cam = OutsideSphere(cam, bodyCenter, ceiling);
 		}
 
 		/// <summary>
@@ -153,12 +153,12 @@ namespace Seamless
 				Vector3d bodyC = departBody.position;
 				Vector3d travelC = TravelCenter();
 				bool sameBody = travelBody == departBody;
-				Vector3 startR = Vector3.forward;
-				double startTan = 1.0, startDist = 1.0;
+				Vector3 prevAim = Vector3.forward;
+				double prevTan = 1.0, prevDist = 1.0;
 				double d0 = Math.Max(1.0, departStart.Off.magnitude);
 				// the distance to the departing craft only counts when leaving a flight
 				bool track = departFromFlight && departVessel != null;
-				double en0 = d0;
+				double prevCraftDist = d0;
 				for (int k = 0; k < n; k++) {
 					double s = k / 300.0;
 					Vector3d cam; Quaternion rot; double tanV, weight;
@@ -185,13 +185,13 @@ namespace Seamless
 						// radians, the log change in tanV and the log change in distance to the
 						// craft. For example, halving the clearance adds ln 2 ≈ 0.69, and a 10°
 						// turn adds 0.17.
-						double step = Math.Abs(Math.Log(dT / startDist))
-						            + Vector3.Angle(startR, aim) * Math.PI / 180.0
-						            + Math.Abs(Math.Log(tanV / startTan))
-						            + Math.Abs(Math.Log(dE / en0));
+						double step = Math.Abs(Math.Log(dT / prevDist))
+						            + Vector3.Angle(prevAim, aim) * Math.PI / 180.0
+						            + Math.Abs(Math.Log(tanV / prevTan))
+						            + Math.Abs(Math.Log(dE / prevCraftDist));
 						lam[k] = lam[k - 1] + step;
 					}
-					startR = aim; startTan = tanV; startDist = dT; en0 = dE;
+					prevAim = aim; prevTan = tanV; prevDist = dT; prevCraftDist = dE;
 				}
 				double L = lam[n - 1];
 				double peak = Math.Max(0.1, S.flightMaxRate);
@@ -682,20 +682,20 @@ namespace Seamless
 		{
 			Vector3d craft = switchVessel.GetWorldPos3D();
 			Vector3d bc = travelBody.position;
-			Vector3d north = (craft - bc).normalized;
+			Vector3d up = (craft - bc).normalized;
 			Vector3d dir = startCam - craft;
 			// When the camera is within 1 m of the craft, the approach comes from straight above
 			// it instead.
-			dir = dir.sqrMagnitude > 1.0 ? dir.normalized : north;
+			dir = dir.sqrMagnitude > 1.0 ? dir.normalized : up;
 			// and no less than 15 deg above the craft's horizon
-			Vector3d d = AboveHorizon(dir, north, 15.0);
+			Vector3d d = AboveHorizon(dir, up, 15.0);
 			FlightCamera fc = FlightCamera.fetch;
 			CameraRig driving = drv as CameraRig;
 			// When drv is a CameraRig, its original field of view is used.
 			float fov = driving != null ? driving.OrigFov : fc.FieldOfView;
 			double dist = FitDistance(fc, switchVesselSize, fov);
 			// The end pose looks back along −d at the craft, with the local up as screen up.
-			directEnd = new CamPose(d * dist, ShotSolver.AimAnyRay(-d, new Vector3d(0, 0, 1), north), Math.Tan(fov * 0.5 * Math.PI / 180.0));
+			directEnd = new CamPose(d * dist, ShotSolver.AimAnyRay(-d, new Vector3d(0, 0, 1), up), Math.Tan(fov * 0.5 * Math.PI / 180.0));
 			// the switch is made within this distance of the craft; the aim blends toward it
 			// from twice as far out
 			double span = (craft - bc).magnitude;

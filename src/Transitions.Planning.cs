@@ -201,8 +201,8 @@ namespace Seamless
                 if (launchFacility == EditorFacility.SPH) return false;   // the hangar has a shot of its own
                 PSystemSetup.SpaceCenterFacility vab = Facility("VehicleAssemblyBuilding");
                 if (vab == null || vab.facilityTransform == null) return false;
-                Vector3d centre; Vector3 ext; Quaternion rot0;
-                if (!BuildingBox(vab.facilityTransform, out centre, out ext, out rot0)) return false;
+                Vector3d centre; Vector3 ext; Quaternion rotBox;
+                if (!BuildingBox(vab.facilityTransform, out centre, out ext, out rotBox)) return false;
                 CelestialBody b = v.mainBody;
                 // Unlike DoorPose, up here is radial through the craft, not through the building.
                 Vector3d up = (anchor - b.position).normalized;
@@ -257,7 +257,7 @@ namespace Seamless
             departVessel = v;
             // The departure stays alive only while departVessel is set and the flight camera is
             // still the one the rig was built from.
-            BeginCommon(src, new Func<Vector3d>(() => src.Anchor(v)), () => departVessel != null && FlightCamera.fetch == fc,
+            BeginCommon(src, () => src.Anchor(v), () => departVessel != null && FlightCamera.fetch == fc,
                 v.mainBody, Shots.VesselSize(v), true, scene, k);
         }
 
@@ -309,7 +309,7 @@ namespace Seamless
                 // pull straight back from the craft, out to a distance set by the
                 // nearest body
                 turnSeconds = 0;
-                travelSeconds = 3.0;
+                travelSeconds = PullSeconds;
                 // nb is the distance from the camera to the nearest body centre; if no body is
                 // found or the loop throws, 1e7 is used.
                 Vector3d cp = curAnchor + departStart.Off; double nb = double.MaxValue;
@@ -321,7 +321,7 @@ namespace Seamless
                 // floor wins; 60·nb exceeds it only past about 16,700 km.
                 pullTo = Math.Max(1.0e9, 60.0 * nb);
                 Log.Info(string.Format(CultureInfo.InvariantCulture,
-                    "pulling back {0:F0} m -> {1:F0} km over {2:F1} s", pullFrom, pullTo / 1000.0, 3.0));
+                    "pulling back {0:F0} m -> {1:F0} km over {2:F1} s", pullFrom, pullTo / 1000.0, PullSeconds));
             }
             else PlanFlight(size, curAnchor);
 
@@ -472,9 +472,9 @@ namespace Seamless
             if (scene == GameScenes.SPACECENTER && NearKsc(v, body, KscSite(body), out kscDist))
             {
                 Vector3d site = KscSite(body);
-                Vector3d rosOff; Quaternion rosRot; Vector3 rosRay; double rosTan;
-                Shots.Aerial(S, site, body, 0.0, out rosOff, out rosRot, out rosRay, out rosTan);
-                Carry(body, true, rosOff, rosRot, rosRay, rosTan);
+                Vector3d aerialOff; Quaternion aerialRot; Vector3 aerialRay; double aerialTan;
+                Shots.Aerial(S, site, body, 0.0, out aerialOff, out aerialRot, out aerialRay, out aerialTan);
+                Carry(body, true, aerialOff, aerialRot, aerialRay, aerialTan);
                 titleText = "Kerbal Space Center";
                 detailText = (recovered ? "Recovering " + v.vesselName + "\n" : "")
                     + ArrivalText.BodyName(body) + "\n" + SafeDate();
@@ -482,12 +482,12 @@ namespace Seamless
                 lowerThird = true;
                 // KscSite is evaluated again on each call instead of reusing site, so the target
                 // follows the site as it moves.
-                departTarget = anchor => { Vector3d s = KscSite(body); var k = Shots.ReaimOnVessel(rosOff, rosRot, rosRay, rosTan); return new CamPose(s + k.Off - anchor, k.Rot, k.TanV); };
+                departTarget = anchor => { Vector3d s = KscSite(body); var k = Shots.ReaimOnVessel(aerialOff, aerialRot, aerialRay, aerialTan); return new CamPose(s + k.Off - anchor, k.Rot, k.TanV); };
                 travelBody = body;
                 travelSubject = () => KscSite(body);
                 Log.Info(string.Format(CultureInfo.InvariantCulture,
                     "to the {0}: {1} {2:F0} km from it - flying to an aerial view of it ({3:F0} km up)",
-                    place, recovered ? "recovering " + v.vesselName + "," : v.vesselName + " is", kscDist, Vector3d.Dot(rosOff, (site - body.position).normalized) / 1000.0));
+                    place, recovered ? "recovering " + v.vesselName + "," : v.vesselName + " is", kscDist, Vector3d.Dot(aerialOff, (site - body.position).normalized) / 1000.0));
                 BeginFromFlight(v, fc, scene, Kind.SpaceCenter);
                 return;
             }
