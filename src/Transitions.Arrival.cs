@@ -28,14 +28,14 @@ namespace Seamless
             // The hook runs for every camera's pre-cull, so it first filters to an active Arrive,
             // Depart or Capture phase with placement switched on, and then to the scaled camera
             // itself.
-            Transitions self0 = instance;
-            if (self0 == null || !self0.scaledFixOn
-                || (self0.phase != Phase.Arrive && self0.phase != Phase.Depart
-                    && self0.phase != Phase.Capture))
+            Transitions self = instance;
+            if (self == null || !self.scaledFixOn
+                || (self.phase != Phase.Arrive && self.phase != Phase.Depart
+                    && self.phase != Phase.Capture))
                 return;
             ScaledCamera sc = ScaledCamera.Instance;
-            if (sc == null || c != sc.cam || self0.scaledFixBody == null
-                || self0.scaledFixBody.scaledBody == null)
+            if (sc == null || c != sc.cam || self.scaledFixBody == null
+                || self.scaledFixBody.scaledBody == null)
                 return;
             try
             {
@@ -43,10 +43,10 @@ namespace Seamless
                 // converts it to scaled units before it is added to the scaled model's position.
                 // Any exception switches placement off, so the following frames return early
                 // instead of throwing again.
-                sc.transform.position = (Vector3d)self0.scaledFixBody.scaledBody.transform.position
-                    + self0.scaledFixRel * ScaledSpace.InverseScaleFactor;
+                sc.transform.position = (Vector3d)self.scaledFixBody.scaledBody.transform.position
+                    + self.scaledFixRel * ScaledSpace.InverseScaleFactor;
             }
-            catch { self0.scaledFixOn = false; }
+            catch { self.scaledFixOn = false; }
         }
 
         //One probe per scene switch: 15 frames bracketing it, logged in the moment - no
@@ -71,33 +71,33 @@ namespace Seamless
 
         private static void ProbePreCull(Camera c)
         {
-            Transitions self0 = instance;
-            if (self0 == null)
+            Transitions self = instance;
+            if (self == null)
                 return;
             // Per-frame logging runs whenever the frameProbe setting is on during Depart, Arrive
             // or ArriveKsc, independent of the 15-frame switch probe.
-            bool frames = self0.S.frameProbe
-                && (self0.phase == Phase.Depart || self0.phase == Phase.Arrive
-                    || self0.phase == Phase.ArriveKsc);
+            bool frames = self.S.frameProbe
+                && (self.phase == Phase.Depart || self.phase == Phase.Arrive
+                    || self.phase == Phase.ArriveKsc);
             //The anchor tracked on the launch the instant it starts, not on the first
             //frame probed: the switch's own bounce rebases launches more than once, and a
             //launch can end before its first failed frame gets sampled.
-            if (frames && self0.phase == Phase.Depart && self0.scaledFixOn
-                && self0.scaledFixBody != null)
-                self0.frameAnchor = self0.scaledFixBody.bodyName;
+            if (frames && self.phase == Phase.Depart && self.scaledFixOn
+                && self.scaledFixBody != null)
+                self.frameAnchor = self.scaledFixBody.bodyName;
             // When neither probe wants this frame, it returns before touching the scaled camera.
-            if (self0.probeLeft <= 0 && !frames)
+            if (self.probeLeft <= 0 && !frames)
                 return;
             ScaledCamera sc = ScaledCamera.Instance;
             if (sc == null || c != sc.cam)
                 return;
             // A failing switch probe zeroes its counter, which stops it for this switch. A failing
             // frame probe only warns and runs again on the next frame.
-            if (self0.probeLeft > 0)
-                try { self0.ProbeLog(sc); }
-                catch (Exception e) { self0.probeLeft = 0; Log.Warn("switch probe: " + e.Message); }
+            if (self.probeLeft > 0)
+                try { self.ProbeLog(sc); }
+                catch (Exception e) { self.probeLeft = 0; Log.Warn("switch probe: " + e.Message); }
             if (frames)
-                try { self0.FrameLog(sc); }
+                try { self.FrameLog(sc); }
                 catch (Exception e) { Log.Warn("frame probe: " + e.Message); }
         }
 
@@ -202,11 +202,11 @@ namespace Seamless
             Quaternion camR = ct.rotation;
             Vector3d scP = sc.transform.position;
             Quaternion scR = sc.transform.rotation;
-            // frameAngle is the flight camera's turn since the previous probed frame. cosA holds
+            // frameAngle is the flight camera's turn since the previous probed frame. scaledAngle holds
             // the angle in degrees between the flight camera's rotation and the scaled camera's
             // rotation.
             double frameAngle = probeHasPrev ? Quaternion.Angle(probePrevRot, camR) : 0;
-            double cosA = Quaternion.Angle(camR, scR);
+            double scaledAngle = Quaternion.Angle(camR, scR);
             //Do the planet's two cameras point at the same place? The map-frame model has to
             //sit where the two long-distance positions it comes from agree: one camera 0.2 deg
             //off and the model draws where the craft's real position from the far one.
@@ -240,17 +240,17 @@ namespace Seamless
             Vessel act = FlightGlobals.ActiveVessel;
             // The active craft's distance from the world origin is taken in metres, as the log
             // line labels it.
-            double actKm = act != null ? ((Vector3d)act.transform.position).magnitude : -1;
+            double actDist = act != null ? ((Vector3d)act.transform.position).magnitude : -1;
             // Placeholder 14 (configAngle) sits inside the body clause of the message, so it comes
             // last in the argument list.
             Log.Info(string.Format(CultureInfo.InvariantCulture,
                 "switch probe {0}: {1}, frame dt {2:F3} s, u {3:F4}, view turned {4:F2} deg, "
                 + "local/scaled cameras {5:F2} deg apart, {6} {7:F3} deg apart in local / scaled space ({14:F3} deg from where the craft's orbit puts it), terrain {8}, craft {9:F1} deg from centre {10:F0} km away, "
                 + "active craft {11} {12:F0} m from the origin, rotating frame {13}",
-                probeFrame, phase, Time.unscaledDeltaTime, FlightU(t), frameAngle, cosA,
+                probeFrame, phase, Time.unscaledDeltaTime, FlightU(t), frameAngle, scaledAngle,
                 body != null ? body.bodyName : "?", bodyAngle, bodyTerrain ? "on" : "off",
                 craftAngle, craftKm,
-                act != null ? act.vesselName : "?", actKm, FlightGlobals.RefFrameIsRotating, configAngle));
+                act != null ? act.vesselName : "?", actDist, FlightGlobals.RefFrameIsRotating, configAngle));
             probePrevRot = camR;
             probeHasPrev = true;
             probeFrame++;
@@ -653,7 +653,7 @@ namespace Seamless
                 //The planet is the biggest renderer reachable under the menu's enabled area
                 //objects under that name - the scene's placement of the body.
                 Renderer planet = null;
-                double real = 0;
+                double radius = 0;
                 foreach (GameObject area in env.areas)
                 {
                     if (area == null || !area.activeInHierarchy) continue;
@@ -664,14 +664,14 @@ namespace Seamless
                         if (r == null || !r.enabled || r.name != hb && r.name != "Kerbin") continue;
                         Vector3 e = r.bounds.extents;
                         double m = Math.Max(e.x, Math.Max(e.y, e.z));
-                        if (m > real) { real = m; planet = r; }
+                        if (m > radius) { radius = m; planet = r; }
                     }
                 }
-                if (planet == null || real <= 0)
+                if (planet == null || radius <= 0)
                 { Log.Info("menu view: no planet named " + hb + " in the menu scene"); return; }
                 Vector3 center = planet.bounds.center;
-                // reality keeps the world-box size only for the log line after real is replaced.
-                double reality = real;
+                // boxSize keeps the world-box size only for the log line after radius is replaced.
+                double boxSize = radius;
                 MeshFilter mf = planet.GetComponent<MeshFilter>();
                 Mesh mesh = mf != null ? mf.sharedMesh : null;
                 if (mesh != null)
@@ -698,11 +698,11 @@ namespace Seamless
                         if (vs.Length > 0) r0 = sum / vs.Length * Math.Abs(s.x);
                     }
                     // A zero radius from the mesh leaves the renderer's largest extent in place.
-                    if (r0 > 0) real = r0;
+                    if (r0 > 0) radius = r0;
                     Diag(string.Format(CultureInfo.InvariantCulture,
                         "menu view: planet radius {0:G5} from its mesh ({1}), world box {2:G5}, scale ({3:G4}, {4:G4}, {5:G4})",
-                        real, mesh.isReadable ? "mean vertex distance" : "local bounds",
-                        reality, s.x, s.y, s.z));
+                        radius, mesh.isReadable ? "mean vertex distance" : "local bounds",
+                        boxSize, s.x, s.y, s.z));
                 }
                 Vector3 awayPlanet = (cam.transform.position - center).normalized;
                 Light sun = null;
@@ -736,7 +736,7 @@ namespace Seamless
                 // rel is the camera's position from the centre in this frame, measured in planet
                 // radii, so a rho of 3 means three radii out.
                 Vector3 rel = Quaternion.Inverse(frame)
-                    * ((cam.transform.position - center) / (float)real);
+                    * ((cam.transform.position - center) / (float)radius);
                 double rho = rel.magnitude;
                 Vector3 back = (center - cam.transform.position).normalized;
                 double tanv = Math.Tan(cam.fieldOfView * 0.5 * Math.PI / 180);
@@ -753,7 +753,7 @@ namespace Seamless
                     spinner != null ? "'" + spinner.gameObject.name + "' (turning)" : "the renderer"));
                 Log.Info(string.Format(CultureInfo.InvariantCulture,
                     "menu view: planet '{0}' r {1:G4} (layer {2}), light '{3}' {4:F2}, camera {5:F2} radii out, fov {6:F1} deg, planet {7:F2} of the half-height, facing {8:F2}",
-                    planet.gameObject.name, real, planet.gameObject.layer, sun.gameObject.name, sun.intensity, rho,
+                    planet.gameObject.name, radius, planet.gameObject.layer, sun.gameObject.name, sun.intensity, rho,
                     cam.fieldOfView, r1, dot));
                 // A camera within 1.05 radii is logged and not captured, while loose framing is
                 // logged and still captured.

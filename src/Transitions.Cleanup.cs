@@ -95,20 +95,20 @@ namespace Seamless
             uiHidden = true;
         }
 
-        // ---------------- risk gating & resilience (Off E) ----------------
+        // ---------------- risk gating & resilience ----------------
 
         private void Fail()
         {
             Unpause();
             // The phase is copied because Cleanup resets it to Idle, and the load decision below
             // needs the phase the failure happened in.
-            var dphase = phase;
+            var failedPhase = phase;
             // Each hand-back matches the phase: an arriving rig hands the camera back, a
             // space-center arrival is released, and a departing or capturing driver leaves. Each
             // has its own try, so one throwing does not skip the others.
             try { if (phase == Phase.Arrive && rig != null) rig.HandBack(); } catch { }
             try { if (phase == Phase.ArriveKsc) ReleaseKsc(); } catch { }
-            try { if (drv != null && (dphase == Phase.Depart || dphase == Phase.Capture)) drv.Leave(); } catch { }
+            try { if (drv != null && (failedPhase == Phase.Depart || failedPhase == Phase.Capture)) drv.Leave(); } catch { }
             try { if (reenableOnFail != null) reenableOnFail.enabled = true; } catch { }
             // Forgetting the behaviour after re-enabling it keeps a second Fail from touching it
             // again.
@@ -116,7 +116,7 @@ namespace Seamless
             Cleanup();                       // restores time, locks, UI, everything we changed
             // A direct load happens only when no load was issued yet and the run failed in Depart,
             // Capture or PendingLoad. A failure in Arrive, ArriveKsc, Loading or Reveal skips it.
-            if (!loadIssued && (dphase == Phase.Depart || dphase == Phase.Capture || dphase == Phase.PendingLoad))
+            if (!loadIssued && (failedPhase == Phase.Depart || failedPhase == Phase.Capture || failedPhase == Phase.PendingLoad))
             {
                 // Both flags are set before LoadScene is called, so they are already in place for
                 // anything that runs during the call.
@@ -135,7 +135,7 @@ namespace Seamless
                 measuring = false;
                 Milestone(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "transition done ({0} frames over 0.1 s, longest {1:F1} s)", stallFrames, maxStall));
-                if (!MaskHidden()) stockEndPending = true;   // waits for the stock screen (Off G)
+                if (!MaskHidden()) stockEndPending = true;   // waits for the stock screen
                 else Log.Info("KSP's own loading screen had already ended");
             }
             // With the phase at Idle, OnLauncherReady stops asking for rehides from here on.
@@ -174,7 +174,7 @@ namespace Seamless
             inSceneSwitch = false;
             recovering = null;
             // The preloaded vessel gets its own ranges back.
-            if ((object)preloadRanges != null && inSceneTarget != null)
+            if (preloadRanges != null && inSceneTarget != null)
             {
                 try { inSceneTarget.vesselRanges = preloadRanges; } catch { }
             }

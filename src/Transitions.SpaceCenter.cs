@@ -212,8 +212,7 @@ namespace Seamless
                 // The offset and rotation are first turned with the body, then re-aimed along
                 // kscRay.
                 CamPose aim = Shots.ReaimOnVessel((Vector3d)(now * (Vector3)kscOffB), now * kscRotB, kscRay, kscTan);
-                Vector3d site0 = KscSite(home);
-                from = new CamPose(site0 + aim.Off - anchor, aim.Rot, aim.TanV);
+                from = new CamPose(KscSite(home) + aim.Off - anchor, aim.Rot, aim.TanV);
                 return;
             }
             // The launch site shot: offset rotated with the body, re-aimed at the site.
@@ -524,7 +523,7 @@ namespace Seamless
                     Log.Info(string.Format(CultureInfo.InvariantCulture,
                         "the Tracking Station opens on the frozen frame: heading {0:F1} -> {1:F1} deg,"
                         + " pitch {2:F1} -> {3:F1} deg, distance {4:F0} -> {5:F0} km",
-                        ph * 57.29578f, pc.camHdg * 57.29578f, pp * 57.29578f, pc.camPitch * 57.29578f,
+                        ph * Mathf.Rad2Deg, pc.camHdg * Mathf.Rad2Deg, pp * Mathf.Rad2Deg, pc.camPitch * Mathf.Rad2Deg,
                         pd * ScaledSpace.ScaleFactor / 1000.0, pc.Distance * ScaledSpace.ScaleFactor / 1000.0));
             }
             catch (Exception e)
