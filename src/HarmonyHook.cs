@@ -115,18 +115,18 @@ namespace Seamless
                 var quickSave = AccessTools.TypeByName("QuickSaveLoad");
                 var kscPause = AccessTools.TypeByName("KSCPauseMenu");
                 var quickLoad = quickSave != null ? AccessTools.Method(quickSave, "quickLoad") : null;
-                var kscRevert = kscPause != null ? AccessTools.Method(kscPause, "onPipelineFinished") : null;
+                var kscLoad = kscPause != null ? AccessTools.Method(kscPause, "onPipelineFinished") : null;
                 if (quickLoad != null)
                     harmony.Patch(quickLoad, prefix: new HarmonyMethod(typeof(HarmonyHook), nameof(QuickLoadPrefix)));
-                if (kscRevert != null)
-                    harmony.Patch(kscRevert, prefix: new HarmonyMethod(typeof(HarmonyHook), nameof(KscLoadPrefix)));
+                if (kscLoad != null)
+                    harmony.Patch(kscLoad, prefix: new HarmonyMethod(typeof(HarmonyHook), nameof(KscLoadPrefix)));
                 // The warning names only what is missing, for example "QuickSaveLoad.quickLoad,
                 // KSCPauseMenu.onPipelineFinished not found" when both are absent, and just
                 // "KSCPauseMenu.onPipelineFinished not found" when only that one is.
-                if (quickLoad == null || kscRevert == null)
+                if (quickLoad == null || kscLoad == null)
                     Log.Warn("save-load hooks: " + (quickLoad == null ? "QuickSaveLoad.quickLoad" : "")
-                             + (quickLoad == null && kscRevert == null ? ", " : "")
-                             + (kscRevert == null ? "KSCPauseMenu.onPipelineFinished" : "") + " not found");
+                             + (quickLoad == null && kscLoad == null ? ", " : "")
+                             + (kscLoad == null ? "KSCPauseMenu.onPipelineFinished" : "") + " not found");
             }
             catch (Exception e)
             {
