@@ -118,15 +118,14 @@ namespace Seamless
         // tau = profT.
         private double Profile(double tau)
         {
-            double ramp2 = ramp, peak2 = peak, t1 = profT;
             if (tau <= 0.0) return 0.0;
-            if (tau >= t1) return len;
-            if (tau < ramp2)
-                return peak2 * (0.5 * tau - ramp2 / (2.0 * Math.PI) * Math.Sin(Math.PI * tau / ramp2));
-            double d0 = 0.5 * peak2 * ramp2;   // distance covered by the ramp
-            if (tau <= t1 - ramp2) return d0 + peak2 * (tau - ramp2);
-            double r = t1 - tau;               // mirror image, remaining time to the end
-            return len - peak2 * (0.5 * r - ramp2 / (2.0 * Math.PI) * Math.Sin(Math.PI * r / ramp2));
+            if (tau >= profT) return len;
+            if (tau < ramp)
+                return peak * (0.5 * tau - ramp / (2.0 * Math.PI) * Math.Sin(Math.PI * tau / ramp));
+            double d0 = 0.5 * peak * ramp;     // distance covered by the ramp
+            if (tau <= profT - ramp) return d0 + peak * (tau - ramp);
+            double r = profT - tau;            // mirror image, remaining time to the end
+            return len - peak * (0.5 * r - ramp / (2.0 * Math.PI) * Math.Sin(Math.PI * r / ramp));
         }
     }
 }

@@ -12,8 +12,8 @@ namespace Seamless
         {
             // The height of the anchor above the surface, zero if it is inside; with radius 600000
             // and height 1000 the margin is min(6000, 500) = 500.
-            var horizon = Math.Max(0.0, (anchor - centre).magnitude - r);
-            return r + Math.Min(0.01 * r, 0.5 * horizon);
+            var height = Math.Max(0.0, (anchor - centre).magnitude - r);
+            return r + Math.Min(0.01 * r, 0.5 * height);
         }
 
         // Whether the segment a-b passes closer than radius to centre.
@@ -33,26 +33,26 @@ namespace Seamless
         public static Plan Make(CamPose from, CamPose to, Vector3d anchor,
                                 Vector3d centre, double radius)
         {
-            double sw = BlockRadius(radius, anchor, centre);
+            double block = BlockRadius(radius, anchor, centre);
             // The start camera sits at anchor + from.Off; if it already sees the anchor there is
             // no bend.
-            if (!Blocked(anchor + from.Off, anchor, centre, sw))
+            if (!Blocked(anchor + from.Off, anchor, centre, block))
                 return null;
-            double prev = 0.85;
+            double sw = 0.85;
             // Steps 0.0125 to 0.85 in 68 steps of 0.0125 and keeps the first orbit point that sees
             // the anchor; if none does, Sw stays 0.85.
             for (int i = 1; i <= 68; i++)
             {
                 double u = i * 0.0125;
-                if (!Blocked(OrbitPos(from, to, anchor, centre, radius, u), anchor, centre, sw))
+                if (!Blocked(OrbitPos(from, to, anchor, centre, radius, u), anchor, centre, block))
                 {
-                    prev = u;
+                    sw = u;
                     break;
                 }
             }
             // Held at least 0.45, so the orbit gets that share of the path even when the anchor
             // reappears early.
-            return new Plan { Sw = Math.Max(0.45, prev) };
+            return new Plan { Sw = Math.Max(0.45, sw) };
         }
 
         // The pose at s: the orbit up to the end of the bend, then a blend from the orbit into the

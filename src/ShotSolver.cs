@@ -289,7 +289,7 @@ namespace Seamless
         // the roll around the vessel's up axis is searched for the most upright view.
         private static Shot Near(Ctx c, double tanV0, bool naturalSize = false, double zoomOut = 1.0)
         {
-            double tanV = tanV0, dist = 0, vesselDist = 0, psi = 0, kv = 0;
+            double tanV = tanV0, dist = 0, vesselDist = 0, psi = 0, alpha = 0;
             // Natural size skips the loop and takes the vessel distance straight from Size, scaled
             // by zoomOut.
             if (naturalSize) vesselDist = zoomOut * c.Size / (2.0 * tanV * c.S.vesselFraction);
@@ -309,8 +309,8 @@ namespace Seamless
                 dist = vesselDist * Math.Cos(psi) + Math.Sqrt(Cq);
                 // A camera inside, or nearly inside, the planet has no shot.
                 if (dist <= c.R * 1.001) return null;
-                kv = Math.Asin(c.R / dist);
-                tanV = c.TanVFor(Math.Tan(kv));
+                alpha = Math.Asin(c.R / dist);
+                tanV = c.TanVFor(Math.Tan(alpha));
             }
             // Below the minimum FOV (or unsolved): no near shot.
             double tanMin = Math.Tan(c.S.minFov * 0.5 * Math.PI / 180.0);

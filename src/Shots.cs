@@ -76,8 +76,8 @@ namespace Seamless
         public static CamPose Reaim(Shot shot, Vector3d anchor, CelestialBody body, double sx, double tanV)
         {
             // World position of the camera. The offset is kept and only the rotation turns.
-            var altar = anchor + shot.Offset;
-            Vector3 toBody = (Vector3)(body.position - altar).normalized;
+            var camPos = anchor + shot.Offset;
+            Vector3 toBody = (Vector3)(body.position - camPos).normalized;
             Vector3 ray = (Vector3)ShotSolver.Ray(sx, 0, tanV, CameraRig.Aspect);
             // The minimal turn that takes the screen ray at (sx, 0), as the current rotation sees
             // it, onto the body direction. The rest of the framing turns with it.
@@ -136,16 +136,16 @@ namespace Seamless
             // this way and looks back at the vessel, away from the sun. With the sun overhead, or
             // SunDir zero, the projection vanishes and Perp gives some horizontal direction
             // instead.
-            Vector3d antiSun = toSun - up * Vector3d.Dot(toSun, up);
-            if (antiSun.sqrMagnitude < 1e-6) antiSun = ShotSolver.Perp(up);
-            antiSun = antiSun.normalized;
+            Vector3d sunward = toSun - up * Vector3d.Dot(toSun, up);
+            if (sunward.sqrMagnitude < 1e-6) sunward = ShotSolver.Perp(up);
+            sunward = sunward.normalized;
             // Stay below ~0.5x the terrain deactivation altitude so it stays detailed.
             double cap = TerrainOffAltitude(body);
-            double bs = double.IsNaN(cap) ? 20000 : 0.5 * cap - Math.Max(0, vesselAlt);
+            double height = double.IsNaN(cap) ? 20000 : 0.5 * cap - Math.Max(0, vesselAlt);
             // Example: cap 160000 at vesselAlt 10000 gives 70000, clamped to 40000. A NaN cap
             // gives 20000, which puts the camera 20000 up and 44000 out, about 48300 away.
-            bs = Math.Max(1500, Math.Min(bs, 40000));
-            offset = up * bs + antiSun * (2.2 * bs);
+            height = Math.Max(1500, Math.Min(height, 40000));
+            offset = up * height + sunward * (2.2 * height);
             tanV = Math.Tan(s.cameraFov * 0.5 * Math.PI / 180.0);
             // The vessel goes at the horizontal centre, 0.12 below the middle in NDC. AimAnyRay
             // turns that ray onto -offset, using up as the roll hint.

@@ -91,7 +91,7 @@ namespace Seamless
             lastFrame = frame;
             // dt is capped at 1/30 s before scaling, so a hitch moves the camera at most one 30
             // fps frame's worth. For example a 0.2 s frame at speed 1 gives dt = 0.0333.
-            double dt = System.Math.Min((double)Time.unscaledDeltaTime, 1.0 / 30.0) * speed;
+            double dt = System.Math.Min(Time.unscaledDeltaTime, 1.0 / 30.0) * speed;
             // A zero speed or a tiny dt freezes the facing while still tracking the target.
             if (dt <= 1e-6) { prevTarget = target; return cur; }
 
@@ -141,15 +141,15 @@ namespace Seamless
                 // The closing speed is the least of MaxRate, the braking speed
                 // sqrt(2·MaxAccel·gap), and gap/dt, so one step cannot overshoot. For example, gap
                 // 0.5 rad, MaxAccel 1 and MaxRate 2 give sqrt(1) = 1 rad/s.
-                double dt2 = System.Math.Min(MaxRate, System.Math.Sqrt(2.0 * MaxAccel * mag));
-                dt2 = System.Math.Min(dt2, mag / dt);
-                dem = gap * (float)(dt2 / mag);
+                double brake = System.Math.Min(MaxRate, System.Math.Sqrt(2.0 * MaxAccel * mag));
+                brake = System.Math.Min(brake, mag / dt);
+                dem = gap * (float)(brake / mag);
             }
             Vector3 seek = Clamp(v + dem, MaxRate) - omega;      // desired change of omega
-            Vector3 aprev = omega - v;
+            Vector3 excess = omega - v;
             // The acceleration cap doubles when the change opposes omega's excess over the hand
             // velocity, so braking is twice as hard as speeding up.
-            double amax = MaxAccel * dt * (Vector3.Dot(seek, aprev) < 0 ? 2.0 : 1.0);
+            double amax = MaxAccel * dt * (Vector3.Dot(seek, excess) < 0 ? 2.0 : 1.0);
             omega += Clamp(seek, amax);
             // cur advances on omega alone.
             Vector3 step = omega;
