@@ -132,7 +132,7 @@ namespace Seamless
             // Time only runs while the game is not paused, and a long frame counts for at most
             // a thirtieth of a second.
             if (!FlightDriver.Pause)
-                t += Math.Min((double)Time.unscaledDeltaTime, 1d / 30);
+                t += Math.Min(Time.unscaledDeltaTime, 1d / 30);
 
             // A key or click before the return has begun ends the shot early: the return starts
             // at once and takes no longer than two seconds.
@@ -181,10 +181,10 @@ namespace Seamless
 
             // Same clamp the rig applies, applied here so the marker and the bars below are
             // computed from where the camera actually is rather than where it was asked to go.
-            Vector3d distCam = CameraRig.ClampAltitude(anchor + p.Off, anchor, body);
+            Vector3d cam = CameraRig.ClampAltitude(anchor + p.Off, anchor, body);
 
-            rig.Apply(distCam, p.Rot, p.TanV, shotWeight);
-            overlay.Apply(OverlayState(distCam, p.Rot, p.TanV));
+            rig.Apply(cam, p.Rot, p.TanV, shotWeight);
+            overlay.Apply(OverlayState(cam, p.Rot, p.TanV));
         }
 
         /// <summary>
@@ -204,14 +204,14 @@ namespace Seamless
                 return CamPose.Blend(retFrom, rig.Home(), r);
             }
 
-            CamPose shot = ShotPose();
+            CamPose shotPose = ShotPose();
             double e = Overlay.Ease((float)(t / S.approachSeconds));
             shotWeight = e;
-            if (e >= 1) return shot;
+            if (e >= 1) return shotPose;
             if (approachPlan != null)
-                return Paths.Around(shot, start, rig.Anchor(vessel), body.position, body.Radius,
+                return Paths.Around(shotPose, start, rig.Anchor(vessel), body.position, body.Radius,
                     1 - e, approachPlan, CamPose.Blend);
-            return CamPose.Blend(start, shot, e);
+            return CamPose.Blend(start, shotPose, e);
         }
 
         private CamPose ShotPose()
@@ -227,7 +227,7 @@ namespace Seamless
         private OverlayFrame OverlayState(Vector3d cam, Quaternion rot, double tanV)
         {
             var o = new OverlayFrame();
-            double apTop = S.approachSeconds;
+            double approachEnd = S.approachSeconds;
 
             // The bars grow over the first moments of the camera's journey and shrink as it turns back.
             float grow = (float)(t / 1.2);
@@ -237,7 +237,7 @@ namespace Seamless
             o.Bars = Mathf.Min(grow, shrink);
 
             // The line once the camera is there, and gone as the camera starts to leave it.
-            float show = (float)((t - (apTop - 0.4)) / 1.0);
+            float show = (float)((t - (approachEnd - 0.4)) / 1.0);
             // Fades in over 1 s from 0.4 s before the approach ends. Fades out between fadeOut +
             // 0.2 and fadeOut + 0.7.
             float hide = (float)((fadeOut + 0.7 - t) / 0.5);
@@ -246,9 +246,9 @@ namespace Seamless
             float labelHide = (float)((fadeOut + 0.6 - t) / 0.6);
             // Title, detail and marker appear 0.1, 0.5 and 0.8 s after the approach, each over 0.8
             // s. All three fade out together, reaching 0 at fadeOut + 0.6.
-            o.TitleAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (apTop + 0.1)) / 0.8), labelHide));
-            o.DetailAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (apTop + 0.5)) / 0.8), labelHide));
-            o.MarkerAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (apTop + 0.8)) / 0.8), labelHide));
+            o.TitleAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (approachEnd + 0.1)) / 0.8), labelHide));
+            o.DetailAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (approachEnd + 0.5)) / 0.8), labelHide));
+            o.MarkerAlpha = Mathf.Clamp01(Mathf.Min((float)((t - (approachEnd + 0.8)) / 0.8), labelHide));
 
             o.PlanetOnScreen = CameraRig.ProjectSphere(cam, rot, tanV, body.position, body.Radius,
                 out o.Planet, out o.PlanetRadius);

@@ -184,7 +184,7 @@ namespace Seamless
         {
             // Line visibility is restored only in the Tracking Station or map view; elsewhere the
             // saved draw settings come back but the lines stay inactive.
-            bool inFlight = HighLogic.LoadedScene == GameScenes.TRACKSTATION || MapView.MapIsEnabled;
+            bool inMap = HighLogic.LoadedScene == GameScenes.TRACKSTATION || MapView.MapIsEnabled;
             foreach (Entry e in entries)
             {
                 OrbitRendererBase r = e.R;
@@ -194,7 +194,7 @@ namespace Seamless
                     r.drawMode = e.Mode;
                     r.drawIcons = e.Icons;
                     r.drawNodes = e.Nodes;
-                    if (e.HadLine && inFlight && r.OrbitLine != null) r.OrbitLine.active = e.LineActive;
+                    if (e.HadLine && inMap && r.OrbitLine != null) r.OrbitLine.active = e.LineActive;
                 }
                 catch { }
             }
@@ -216,7 +216,7 @@ namespace Seamless
                 {
                     commNet.enabled = commNetEnabled;
                     if (commNetShown) commNet.Show();
-                    if (commNetHadLine && inFlight && commNet.Line != null) commNet.Line.active = commNetLine;
+                    if (commNetHadLine && inMap && commNet.Line != null) commNet.Line.active = commNetLine;
                 }
             }
             catch { }

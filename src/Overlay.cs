@@ -171,8 +171,8 @@ namespace Seamless
                 // The uv window is 1/zoom of the texture, placed so the pivot stays fixed: zoom 2
                 // about (0.5, 0.5) shows the rect (0.25, 0.25, 0.5, 0.5), the centre half; about
                 // (1, 1) it shows the top-right quarter. Zooms below 1 are treated as 1.
-                float sc = Mathf.Max(1f, f.FrozenZoom), scroll = 1f / sc;
-                frozen.uvRect = new Rect(f.FrozenPivot.x * (1f - scroll), f.FrozenPivot.y * (1f - scroll), scroll, scroll);
+                float sc = Mathf.Max(1f, f.FrozenZoom), window = 1f / sc;
+                frozen.uvRect = new Rect(f.FrozenPivot.x * (1f - window), f.FrozenPivot.y * (1f - window), window, window);
                 frozen.color = new Color(1f, 1f, 1f, Mathf.Clamp01(f.FrozenAlpha));
             }
             // The layer is shown only while there is a frozen texture with positive alpha; the
