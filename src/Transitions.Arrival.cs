@@ -329,7 +329,7 @@ namespace Seamless
             }
             // This branch runs only once the craft is live and no return has started. A skip input
             // counts only after the first half second live. Example with establishSeconds 3:
-            // without input, the zoom starts 3 s after going live if smooth has reached 3,
+            // without input, the zoom starts 3 s after going live if smoothFrames has reached 3,
             // 45·Speed() seconds have passed, or live loading is off.
             if (liveAt >= 0 && retStart < 0)
             {
@@ -341,7 +341,7 @@ namespace Seamless
                     //zooming to sit waiting for the click being answered.
                     StartReturn(Math.Min(S.zoomInSeconds, 2.0));
                 }
-                else if (since >= S.establishSeconds && (smooth >= 3 || since > 45 * Speed() || !S.liveLoading))
+                else if (since >= S.establishSeconds && (smoothFrames >= 3 || since > 45 * Speed() || !S.liveLoading))
                 {
                     Milestone("zoom in");
                     StartReturn(S.zoomInSeconds);

@@ -421,11 +421,11 @@ namespace Seamless
                 {
                     stallFrames++;
                     if (dt > maxStall) maxStall = dt;
-                    smooth = 0;
+                    smoothFrames = 0;
                 }
                 else
                 {
-                    smooth++;
+                    smoothFrames++;
                 }
             }
             try

@@ -375,13 +375,13 @@ namespace Seamless
 			if (sceneArrived)
 				SuppressMask();
 			bool ready;
-			// Live loading needs 5 usable frames in a row, smooth at least 3, and no wait on the
+			// Live loading needs 5 usable frames in a row, smoothFrames at least 3, and no wait on the
 			// ground. Otherwise it needs 20 ready frames in a row, each shorter than 0.05 s. Any
 			// miss resets the count to 0.
 			if (S.liveLoading) {
 				bool usableNow = sceneArrived && (Usable() || Ready());
 				usableFrames = usableNow ? usableFrames + 1 : 0;
-				ready = usableFrames >= 5 && smooth >= 3 && !GroundNotReady();
+				ready = usableFrames >= 5 && smoothFrames >= 3 && !GroundNotReady();
 			} else {
 				bool settled = sceneArrived && Ready();
 				settle = settled && Time.unscaledDeltaTime < 0.05f ? settle + 1 : 0;

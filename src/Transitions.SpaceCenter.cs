@@ -342,10 +342,10 @@ namespace Seamless
                 retDur = Math.Min(S.zoomInSeconds, 2.0);
                 PlanKsc();
             }
-            // The normal zoom starts after the hold, once smooth is at least 3, or 45 s times
+            // The normal zoom starts after the hold, once smoothFrames is at least 3, or 45 s times
             // Speed() later, or at once when live loading is off.
             if (retStart < 0 && kscSettledAt >= 0 && t >= kscSettledAt + holdS
-                && (smooth >= 3 || t > kscSettledAt + holdS + 45.0 * Speed() || !S.liveLoading))
+                && (smoothFrames >= 3 || t > kscSettledAt + holdS + 45.0 * Speed() || !S.liveLoading))
             {
                 Milestone("zoom down");
                 retStart = t;

@@ -61,7 +61,7 @@ namespace Seamless
         private bool measuring;
         private bool stockEndPending;
         private int usableFrames;
-        private int smooth;
+        private int smoothFrames;
         private int stallFrames;
         private float maxStall;
         private bool waitUnpack, unpackLogged;
@@ -318,9 +318,9 @@ namespace Seamless
         {
             // foreignLogs[foreignLogNext] is the oldest stored stamp. The quiet test passes only
             // when fewer foreign lines than the ring holds arrived within settleQuietSeconds. It
-            // also needs the mask hidden and smooth at 10 or more.
+            // also needs the mask hidden and smoothFrames at 10 or more.
             float f = foreignLogs[foreignLogNext];
-            return MaskHidden() && smooth >= 10 && Time.realtimeSinceStartup - f >= S.settleQuietSeconds;
+            return MaskHidden() && smoothFrames >= 10 && Time.realtimeSinceStartup - f >= S.settleQuietSeconds;
         }
 
         private void Awake()
